@@ -1,0 +1,6 @@
+namespace ModuloSeguranca
+{
+    internal partial class App
+    {
+    }
+}

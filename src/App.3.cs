@@ -1,0 +1,116 @@
+using ModuloSeguranca.API;
+using ModuloSeguranca.Dialog;
+using ModuloSeguranca.TO.Response;
+using ModuloSeguranca.Util;
+using Newtonsoft.Json;
+using ModuloSeguranca.JsonObject;
+using System;
+using System.Web;
+using ModuloSeguranca.Etiqueta;
+using ModuloSeguranca.Requests.Etiqueta;
+using ModuloSeguranca.Impressoras.Etiqueta.Dacte;
+using ModuloSeguranca.Impressoras;
+using ModuloSeguranca.Impressoras.Etiqueta.Cte;
+using ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega;
+
+
+
+namespace ModuloSeguranca
+{
+    partial class App
+    {
+        /// <summary>
+        /// Starts this same executable with the caller's arguments. Only a failure to start is
+        /// reported; a successful start sends no response.
+        /// </summary>
+        private static void RunApp(dynamic param, string tipo)
+        {
+            var startInfo = new System.Diagnostics.ProcessStartInfo("ModuloSeguranca.exe");
+            startInfo.UseShellExecute = true;
+            // The dynamic value is converted to string at runtime, so param must hold a string;
+            // any other type throws here, before the try block.
+            startInfo.Arguments = param;
+
+            try
+            {
+                // With UseShellExecute the relative file name is resolved by the shell, so it
+                // depends on the current directory.
+                System.Diagnostics.Process.Start(startInfo);
+            }
+            catch (Exception e)
+            {
+                enviarRespostaErro("E_erro_iniciar_app", e.Message, tipo);
+            }
+        }
+
+        /// <summary>
+        /// The DACTE prints before the label. If the DACTE print throws, the label is never printed
+        /// and no success response is sent.
+        /// </summary>
+        private static void ProcessarRequestImprimirDacteEtiqueta(dynamic json, string tipo)
+        {
+            BelbefenLogger.Log("Impressora dacte: " + json.nomeImpressoraDacte + " " + "Porta Impressora Etiqueta: " + json.portaImpressora);
+
+            string dacte = json.dacte;
+            string impressoraDacte = json.nomeImpressoraDacte;
+
+            // Impressão da DACTE
+            var impressaDacte = new ImpressaoDacte();
+            impressaDacte.ImprimirDacte(dacte, impressoraDacte);
+            BelbefenLogger.Log("Impressao da Dacte concluída");
+
+            string zplEtiqueta = json.etiquetaMontada;
+            string portaEtiqueta = json.portaImpressora;
+
+            // Impressão da etiqueta na porta informada
+            var impressaEtiqueta = new ImpressaoEtiquetaColetaEntrega();
+            // The label goes to the serial port from portaImpressora, not to a named printer.
+            impressaEtiqueta.ImprimirEtiquetaSerial(zplEtiqueta, portaEtiqueta);
+
+            BelbefenLogger.Log("Dacte e etiqueta impressas com sucesso.");
+
+            // Success is reported only after both prints return without throwing.
+            successResponse(tipo);
+        }
+
+        private static void ProcessarRequestImprimirDacteTESTE(string tipo)
+        {
+            string dacte = "INSERIR BASE64 DACTE"; 
+            string impressora = "Enviar para";
+
+            var impressao = new ImpressaoDacte();
+            impressao.ImprimirDacte(dacte, impressora);
+
+            BelbefenLogger.Log("Dacte impressa com sucesso.");
+
+            successResponse(tipo);
+        }
+
+        private static void ProcessarRequestImprimirDacte(dynamic json, string tipo)
+        {
+            string dacte = json.dacte;
+            string impressora = json.nomeImpressora;
+
+            var impressao = new ImpressaoDacte();
+            impressao.ImprimirDacte(dacte, impressora);
+
+            BelbefenLogger.Log("Dacte impressa com sucesso.");
+
+            successResponse(tipo);
+        }
+
+        private static void ProcessarRequestImprimirEtiqueta(dynamic json, string tipo)
+        {
+            var impressao = new ImpressaoEtiquetaColetaEntrega();
+
+            string etiqueta = json.etiquetaMontada;
+            string compartilhamento = json.nomeCompartilhamento;
+
+            // The label is sent to the share named in nomeCompartilhamento, not to a serial port.
+            impressao.ImprimirEtiqueta(etiqueta, compartilhamento);
+
+            BelbefenLogger.Log("Etiqueta impressa com sucesso.");
+            successResponse(tipo);
+        }
+    }
+}

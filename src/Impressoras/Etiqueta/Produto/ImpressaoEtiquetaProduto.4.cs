@@ -1,0 +1,55 @@
+using ModuloSeguranca.Util;
+using Newtonsoft.Json.Linq;
+using Rtf;
+using Sistema.Forms;
+using System;
+using System.Management;
+using System.Web;
+using System.Windows.Forms;
+
+namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
+{
+    public partial class ImpressaoEtiquetaProduto
+    {
+        private void ImprimirCampoCodigoBarras(int ColunasGap, dynamic Campo, string Value)
+        {
+            if (Value == null) return;
+
+            string TipoCodigoBarras = (string)(Campo.tipoCodigoBarras);
+            int TamanhoFonte = (int)Campo.tamanhoFonte;
+            int LinhaInicial = (int)Campo.posLinha;
+            int ColunaInicial = ColunasGap + (int)Campo.posColuna;
+
+            int Rotacao = 0;
+            int EspessuraBarras = (int)Campo.espessuraBarras;
+            int Espessura = EspessuraBarras / 2;
+            if (EspessuraBarras == 1) Espessura = 1;
+            int estiloCodigoBarra = -1;
+            if (TipoCodigoBarras == "CODE_128") estiloCodigoBarra = 4;
+            else if (TipoCodigoBarras == "EAN_13") estiloCodigoBarra = 0;
+            else if (TipoCodigoBarras == "EAN_8") estiloCodigoBarra = 1;
+            else if (TipoCodigoBarras == "UPC_A") estiloCodigoBarra = 7;
+            else throw new ApplicationException("Não foi identificado o tipo do código de barra para ser usado na etiqueta.");
+            ACBrETQ.ETQ_ImprimirBarras(Rotacao, estiloCodigoBarra, EspessuraBarras, Espessura, LinhaInicial, ColunaInicial, Value, TamanhoFonte, 2);
+        }
+
+
+
+        private void ImprimirCampoTexto(string ModeloImpressora, int ColunasGap, dynamic Campo, string Value)
+        {
+
+            if (Value == null) Value = "";
+            string prefixo = (string)Campo.nomeConfigurado;
+            if (prefixo != null && prefixo.Length > 0)
+            {
+                Value = prefixo + " " + Value;
+            }
+            Value = ValidarTamanhoCampo(Campo, Value, ModeloImpressora);
+            int TamanhoFonte = (int)Campo.tamanhoFonte;
+            int LinhaInicial = (int)Campo.posLinha;
+            int ColunaInicial = ColunasGap + (int)Campo.posColuna;
+            int Rotacao = 0;
+            imprimirTexto(ModeloImpressora, Rotacao, TamanhoFonte, LinhaInicial, ColunaInicial, Value);
+        }
+    }
+}
