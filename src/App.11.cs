@@ -1,5 +1,4 @@
 using ModuloSeguranca.Exceptions;
-using ModuloSeguranca.Extensions;
 using ModuloSeguranca.NFe;
 using Newtonsoft.Json;
 using System;

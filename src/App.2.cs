@@ -1,18 +1,13 @@
 using System;
 using Newtonsoft.Json.Linq;
 using ModuloSeguranca;
-using ModuloSeguranca.Controllers;
 using ModuloSeguranca.Generic;
 using Newtonsoft.Json;
-using NFe.Impressao;
-using ModuloSeguranca.Businness;
 using System.Web;
 using System.Drawing.Printing;
 using System.Drawing.Imaging;
-using Impressao;
 using Newtonsoft.Json.Serialization;
 using URI = System.Uri;
-using ModuloSeguranca.Business;
 using ModuloSeguranca.Exceptions;
 
 namespace ModuloSeguranca

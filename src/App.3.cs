@@ -1,16 +1,7 @@
-using ModuloSeguranca.API;
-using ModuloSeguranca.Dialog;
-using ModuloSeguranca.TO.Response;
-using ModuloSeguranca.Util;
 using Newtonsoft.Json;
-using ModuloSeguranca.JsonObject;
 using System;
 using System.Web;
-using ModuloSeguranca.Etiqueta;
-using ModuloSeguranca.Requests.Etiqueta;
-using ModuloSeguranca.Impressoras.Etiqueta.Dacte;
 using ModuloSeguranca.Impressoras;
-using ModuloSeguranca.Impressoras.Etiqueta.Cte;
 using ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega;
 
 

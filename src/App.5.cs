@@ -4,15 +4,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using ModuloSeguranca.Exceptions;
-using ModuloSeguranca.Dto.CertificateInfo;
-using ModuloSeguranca.Resposta;
-using ModuloSeguranca.Validator;
-using ModuloSeguranca.Paginas;
-using ModuloSeguranca.Model;
-using ModuloSeguranca.Paginas.Seguranca;
-using ModuloSeguranca.Paginas.RepresentanteLegal;
-using ModuloSeguranca.Paginas.PessoaNatural;
-using ModuloSeguranca.Paginas.Seguranca.ResumoScriptIdentidade;
 
 namespace ModuloSeguranca
 {

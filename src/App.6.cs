@@ -13,7 +13,7 @@ namespace ModuloSeguranca
     /// success or error response sent for the given tipo, never through a return value or a thrown
     /// exception.
     /// </summary>
-    internal class App
+    internal partial class App
     {
         /// <summary>
         /// Monta e realiza a validacoes da request para assinatura da NFE, enviando a resposta da operacao para o tipo passado.

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using ModuloSeguranca.CNPJ;
 using ModuloSeguranca.CNPJ.Exceptions;
-using ModuloSeguranca.Signator;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -42,7 +41,7 @@ namespace ModuloSeguranca
                 // Characters outside Latin-1 do not survive this step.
                 var responseBuffer2 = System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(response);
                 retorno.html = Convert.ToBase64String(responseBuffer2);
-                sendResponse(typeof(App), retorno, tipo);
+                sendResponse(retorno, tipo);
             }
             catch (ErroConsultaPessoaJuridica error)
             {
@@ -69,7 +68,7 @@ namespace ModuloSeguranca
                 var responseBuffer = System.Text.Encoding.GetEncoding("utf-8").GetBytes(response);
                 var retorno = criarRespostaSucesso();
                 retorno.html = Convert.ToBase64String(responseBuffer);
-                sendResponse(typeof(App), retorno, tipo);
+                sendResponse(retorno, tipo);
             }
             catch (ErroConsultaPessoaJuridica error)
             {
@@ -81,7 +80,7 @@ namespace ModuloSeguranca
         private static void successResponse(string tipo)
         {
             var resposta = criarRespostaSucesso();
-            sendResponse(typeof(App), resposta, tipo);
+            sendResponse(resposta, tipo);
         }
 
         /// <summary>

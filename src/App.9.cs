@@ -135,7 +135,7 @@ namespace ModuloSeguranca
         {
             try
             {
-                RegistryKey localMachineKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey localMachineKey = Registry.LocalMachine;
                 RegistryKey subKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
 
                 // A missing v4 Full key is read as .NET Framework 4 not being installed. Any

@@ -23,18 +23,12 @@ namespace ModuloSeguranca.CNPJ
     /// with those cookies. The steps need not share an instance, because the cookies travel as a
     /// string.
     /// </summary>
-    public class ConsultaCnpj
+    public class ConsultaCnpj : Generic.GenericConnection
     {
-        private const string PARAMETER_SEPARATOR = "&";
-        private const string NAME_VALUE_SEPARATOR = "=";
         public const string CHARSET_ENCODING = "ISO-8859-1";
         private const string URL_BASE = "http://www.receita.fazenda.gov.br/pessoajuridica/cnpj/cnpjreva/";
 
         private const string URL_CONSULTA = "http://www.receita.fazenda.gov.br/pessoajuridica/cnpj/cnpjreva/cnpjreva_solicitacao2.asp";
-        /// <summary>
-        /// Session cookies by name. HttpGet sends them whenever this is set.
-        /// </summary>
-        private IDictionary<string, string> Cookies;
 
 
         /// <summary>
@@ -88,82 +82,7 @@ namespace ModuloSeguranca.CNPJ
         }
 
 
-        /// <summary>
-        /// Joins cookies as "name=value" pairs separated by "&amp;". For example, {A:1, B:2} gives
-        /// "A=1&amp;B=2". This string is also the form handed to and parsed back by
-        /// ObterDadosPessoaJuridica. An empty dictionary gives "".
-        /// </summary>
-        private string ObterCookies(IDictionary<string, string> dictionaryCookies)
-        {
-            string cookies = "";
 
-            foreach (KeyValuePair<string, string> cookie in dictionaryCookies)
-            {
-                if (!cookies.Equals(""))
-                {
-                    cookies += PARAMETER_SEPARATOR;
-                }
-
-                cookies += cookie.Key;
-                cookies += NAME_VALUE_SEPARATOR;
-                cookies += cookie.Value;
-            }
-
-            return cookies;
-        }
-
-        /// <summary>
-        /// Get the cookies from web response headers into our connection cookie store.
-        /// </summary>
-        private IDictionary<string, string> GetCookies(WebHeaderCollection resHeaders)
-        {
-            IDictionary<string, string> cookies = new SortedDictionary<string, string>();
-
-            foreach (string name in resHeaders.Keys)
-            {
-                if (string.IsNullOrWhiteSpace(name))
-                { // http/1.1 line
-                    continue;
-                }
-
-                var value = resHeaders[name];
-                if (name.Equals("Set-Cookie", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    // WebHeaderCollection joins repeated Set-Cookie headers with commas, so both
-                    // ',' and ';' split pieces. Attribute pieces are dropped below.
-                    string[] values = resHeaders["Set-Cookie"].Split(';', ',');
-                    foreach (string cookie in values)
-                    {
-                        if (string.IsNullOrWhiteSpace(cookie))
-                        {
-                            continue;
-                        }
-                        TokenQueue cd = new TokenQueue(cookie);
-                        string cookieName = cd.ChompTo("=").Trim();
-                        string cookieVal = cd.ConsumeTo(";").Trim();
-                        if (cookieVal == null)
-                        {
-                            cookieVal = string.Empty;
-                        }
-                        // ignores path, date, domain, secure et al.
-                        // name not blank, value not null
-                        if (StringUtil.In(cookieName.ToLowerInvariant(), "domain", "path", "expires", "max-age", "secure", "httponly"))
-                        {
-                            continue;
-                        }
-                        if (!string.IsNullOrEmpty(cookieName))
-                        {
-                            // A later cookie with the same name overwrites an earlier one.
-                            cookies[cookieName] = cookieVal;
-                        }
-                    }
-
-                }
-            }
-
-            return cookies;
-
-        }
 
         /// <summary>
         /// Rebuilds the session cookies from the "A=1&amp;B=2" string returned by Captcha(). Pieces
@@ -299,48 +218,8 @@ namespace ModuloSeguranca.CNPJ
         }
 
 
-        private HttpWebResponse HttpGet(string url)
-        {
-            var request = (HttpWebRequest)WebRequest.Create(url);
 
-            request.Method = "GET";
 
-            if (Cookies != null)
-            {
-                var cookies = ObterCookies(Cookies);
-                request.Headers.Add(HttpRequestHeader.Cookie, cookies.Replace(PARAMETER_SEPARATOR, "; "));
-            }
-
-            Conn(request);
-            return (HttpWebResponse)request.GetResponse();
-        }
-
-        private byte[] GetPostDataString(Dictionary<string, string> formData)
-        {
-            var sb = new StringBuilder();
-
-            foreach (var kvp in formData)
-            {
-                var encodedKey = Encode(kvp.Key);
-                var value = kvp.Value;
-                var encodedValue = value != null ? Encode(value) : "";
-
-                if (sb.Length > 0)
-                {
-                    sb.Append("&");
-                }
-                sb.Append(encodedKey);
-                sb.Append("=");
-                sb.Append(encodedValue);
-            }
-
-            return Encoding.UTF8.GetBytes(sb.ToString());
-        }
-
-        private string Encode(string value)
-        {
-            return Encoding.UTF8.GetString(Encoding.UTF8.GetBytes(value));
-        }
 
         /// <summary>
         /// Turns known portal error responses into specific exceptions. First it checks the
@@ -509,14 +388,6 @@ namespace ModuloSeguranca.CNPJ
 
         }
 
-        protected void Conn(HttpWebRequest connection)
-        {
-            const string userAgent = "Mozilla/5.0 (Windows NT 6.3; Win64; x64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/59.0.3071.115 Safari/537.36";
-
-            connection.UserAgent = userAgent;
-            // The timeout is in milliseconds, so 36,000,000 is ten hours.
-            connection.Timeout = 36000000;
-        }
 
         private static void setProxy()
         {

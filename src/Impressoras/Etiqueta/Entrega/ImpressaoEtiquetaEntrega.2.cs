@@ -1,5 +1,4 @@
 using Newtonsoft.Json.Linq;
-using ModuloSeguranca.MSDAO;
 
 
 namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega

@@ -1,4 +1,3 @@
-using ModuloSeguranca.Impressoras.Zebra;
 using System;
 
 namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
@@ -63,6 +62,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
             ini.Write("HandShake", "0", abaEtqDevice);
             ini.Write("SoftFlow", "0", abaEtqDevice);
             ini.Write("HardFlow", "0", abaEtqDevice);
+            ACBrETQ.CheckResult(ACBrETQ.ETQ_Inicializar(localImpressora, ""));
+            ACBrETQ.CheckResult(ACBrETQ.ETQ_Ativar());
         }
     }
 }

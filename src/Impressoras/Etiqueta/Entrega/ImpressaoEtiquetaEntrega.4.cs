@@ -1,20 +1,8 @@
-using ModuloSeguranca.Impressoras.Campos;
 using System.Management;
-using ModuloSeguranca.Consultores;
 using System.Windows.Forms;
 using System.Net.Sockets;
-using ModuloSeguranca.Aplicacao;
-using ModuloSeguranca.Painel;
-using ModuloSeguranca.Impressoras.Campos;
 using ModuloSeguranca.Impressoras.Etiqueta;
-using ModuloSeguranca.Entidades.Objetos;
 using Newtonsoft.Json;
-using ModuloSeguranca.Telas.Busca;
-using ModuloSeguranca.Aplicacao.Ordem;
-using ModuloSeguranca.Componentes;
-using ModuloSeguranca.Entidades.Servico;
-using static ModuloSeguranca.Entidades.ModuloSeguranca;
-using ModuloSeguranca.Entidades.Objetos;
 
 namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
 {

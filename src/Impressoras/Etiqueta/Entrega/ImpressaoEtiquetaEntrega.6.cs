@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using ModuloSeguranca.Impressoras.Zebra.ACBr;
 
 namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
 {

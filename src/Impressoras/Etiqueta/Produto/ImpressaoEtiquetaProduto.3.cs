@@ -1,4 +1,3 @@
-using ACBrLib.Eti;
 using System;
 
 
@@ -54,6 +53,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
             iniFile.Write("HandShake", "0", section2);
             iniFile.Write("SoftFlow", "0", section2);
             iniFile.Write("HardFlow", "0", section2);
+            ACBrETQ.CheckResult(ACBrETQ.ETQ_Inicializar(str, ""));
+            ACBrETQ.CheckResult(ACBrETQ.ETQ_Ativar());
         }
 
         private void ImprimirCampo(string ModeloImpressora, int ColunasGap, dynamic Campo, string Value)

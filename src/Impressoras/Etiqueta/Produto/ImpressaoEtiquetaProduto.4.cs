@@ -1,7 +1,4 @@
-using ModuloSeguranca.Util;
 using Newtonsoft.Json.Linq;
-using Rtf;
-using Sistema.Forms;
 using System;
 using System.Management;
 using System.Web;

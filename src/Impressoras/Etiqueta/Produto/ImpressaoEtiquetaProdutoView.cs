@@ -1,4 +1,3 @@
-using ACBrETQLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NSoup;
