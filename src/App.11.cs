@@ -85,7 +85,7 @@ namespace ModuloSeguranca
             catch (BaseException be)
             {
                 BelbefenLogger.Log(be.Message);
-                enviarRespostaErro(be.CodigoErro, be.Message, be.Causa);
+                enviarRespostaErro(be.CodigoErro, be.Message, be.Causa, tipo);
             }
             catch (Exception exp)
             {

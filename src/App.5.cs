@@ -99,9 +99,9 @@ namespace ModuloSeguranca
             catch (BaseException e)
             {
                 BelbefenLogger.Log(e.Message);
-                // This reply passes e.Causa where the other replies pass the request type, so
-                // coded domain errors go back under whatever that property holds.
-                enviarRespostaErro(e.CodigoErro, e.Message, e.Causa);
+                // Coded domain errors go back with their own code and cause, in the form the
+                // request came in.
+                enviarRespostaErro(e.CodigoErro, e.Message, e.Causa, tipo);
             }
             catch (Exception e)
             {

@@ -105,9 +105,8 @@ namespace ModuloSeguranca
                     catch (BaseException e)
                     {
                         BelbefenLogger.Log(e.Message);
-                        // Errors raised by the signing code carry their own code and use e.Causa
-                        // in place of the request tipo when the response is sent.
-                        enviarRespostaErro(e.CodigoErro, e.Message, e.Causa);
+                        // Errors raised by the signing code carry their own code and cause.
+                        enviarRespostaErro(e.CodigoErro, e.Message, e.Causa, tipo);
                     }
                     catch (Exception e)
                     {
@@ -183,7 +182,7 @@ namespace ModuloSeguranca
                     catch (BaseException e)
                     {
                         BelbefenLogger.Log(e.Message);
-                        enviarRespostaErro(e.CodigoErro, e.Message, e.Causa);
+                        enviarRespostaErro(e.CodigoErro, e.Message, e.Causa, tipo);
                     }
                     catch (Exception e)
                     {

@@ -46,7 +46,7 @@ namespace ModuloSeguranca
             catch (ErroConsultaPessoaJuridica error)
             {
                 BelbefenLogger.Log("Retornando erro " + error.CodigoErro + " menssagem: " + error.Message);
-                enviarRespostaErro(error.CodigoErro, error.Message, error.Causa);
+                enviarRespostaErro(error.CodigoErro, error.Message, error.Causa, tipo);
             }
         }
 
@@ -73,7 +73,7 @@ namespace ModuloSeguranca
             catch (ErroConsultaPessoaJuridica error)
             {
                 BelbefenLogger.Log("Retornando erro " + error.CodigoErro + " menssagem: " + error.Message);
-                enviarRespostaErro(error.CodigoErro, error.Message, error.Causa);
+                enviarRespostaErro(error.CodigoErro, error.Message, error.Causa, tipo);
             }
         }
 

@@ -38,7 +38,9 @@ namespace ModuloSeguranca
 
             if (!rsa.CspKeyContainerInfo.HardwareDevice)
             {
-                if (rsa.CspKeyContainerInfo.ProviderType != 24)
+                // A key with no container (Mono's store keys) cannot be reopened by name and is
+                // used as it is.
+                if (rsa.CspKeyContainerInfo.ProviderType != 24 && rsa.CspKeyContainerInfo.KeyContainerName != null)
                 {
                     CspParameters parameters = new CspParameters();
                     parameters.ProviderType = 24;

@@ -179,6 +179,7 @@ namespace ModuloSeguranca
 
                 for (int i = 0; i < values.Length; ++i)
                 {
+                    values[i] = FormatarOutroNomeMono(values[i]);
                     if (values[i].Trim().StartsWith(CNPJ_OID) || values[i].Trim().StartsWith(CPF_OID))
                     {
                         string value;
@@ -231,6 +232,7 @@ namespace ModuloSeguranca
 
                 for (int i = 0; i < values.Length; ++i)
                 {
+                    values[i] = FormatarOutroNomeMono(values[i]);
                     if (values[i].Trim().StartsWith(PERSON_NAME_OID))
                     {
                         string value;
@@ -258,6 +260,63 @@ namespace ModuloSeguranca
             return proprietario;
         }
        
+        /// <summary>
+        /// Mono prints each otherName of the subject alternative name as "Unknown (160)=" and the
+        /// hex of its DER (the OID, then [0] holding the value). This rewrites such a line in the
+        /// Windows form, "OID=" and the value's bytes in hex with spaces, tag and length first;
+        /// any other line is returned as it is.
+        /// </summary>
+        private static string FormatarOutroNomeMono(string linha)
+        {
+            const string prefixo = "Unknown (160)=";
+            if (!linha.Trim().StartsWith(prefixo))
+            {
+                return linha;
+            }
+            string hex = linha.Trim().Substring(prefixo.Length);
+            byte[] der = new byte[hex.Length / 2];
+            for (int i = 0; i < der.Length; i++)
+            {
+                der[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
+            }
+
+            int posicao = 1;
+            int tamanhoOid = LerTamanhoDer(der, ref posicao);
+            StringBuilder oid = new StringBuilder((der[posicao] / 40) + "." + (der[posicao] % 40));
+            long componente = 0;
+            for (int i = posicao + 1; i < posicao + tamanhoOid; i++)
+            {
+                componente = (componente << 7) | (der[i] & 0x7F);
+                if ((der[i] & 0x80) == 0)
+                {
+                    oid.Append("." + componente);
+                    componente = 0;
+                }
+            }
+            posicao += tamanhoOid + 1;
+            LerTamanhoDer(der, ref posicao);
+
+            return oid + "=" + BitConverter.ToString(der, posicao).Replace("-", " ").ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Reads a DER length at posicao and leaves posicao on the first byte of the contents.
+        /// </summary>
+        private static int LerTamanhoDer(byte[] der, ref int posicao)
+        {
+            int tamanho = der[posicao++];
+            if (tamanho > 0x80)
+            {
+                int bytes = tamanho & 0x7F;
+                tamanho = 0;
+                for (int i = 0; i < bytes; i++)
+                {
+                    tamanho = (tamanho << 8) | der[posicao++];
+                }
+            }
+            return tamanho;
+        }
+
         private X509Certificate2 BuscarPorDataDeExpiracao(X509Certificate2 certificadoEmpresa, X509Certificate2 certificado)
         {
             bool empresaAusenteOuDataExpiracaoMaiorParaEmpresa;

@@ -85,7 +85,7 @@ namespace ModuloSeguranca
             catch (NFe.Exceptions.ErroConsultaNfe exception)
             {
                 BelbefenLogger.Log("Retornando erro " + exception.CodigoErro + " menssagem: " + exception.Message);
-                enviarRespostaErro(exception.CodigoErro, exception.Message, exception.Causa);
+                enviarRespostaErro(exception.CodigoErro, exception.Message, exception.Causa, tipo);
             }
         }
 
