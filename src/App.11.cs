@@ -31,6 +31,7 @@ namespace ModuloSeguranca
             {
                 BelbefenLogger.Log("Nenhum certificado encontrado com o Número de Série: " + numeroSerieCertificado);
                 enviarRespostaErro("E_certificado_nao_encontrado", "Certificado não encontrado", tipo);
+                return;
             }
 
             string cnpjCpfDestinatario = json.cnpjCpf;

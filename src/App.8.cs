@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using ModuloSeguranca.CNPJ;
 using ModuloSeguranca.CNPJ.Exceptions;
+using ModuloSeguranca.Exceptions;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -11,9 +12,9 @@ namespace ModuloSeguranca
     partial class App
     {
         /// <summary>
-        /// Handles a captcha-based company lookup and replies with the page as base64; only
-        /// ErroConsultaPessoaJuridica is turned into an error reply, any other exception leaves
-        /// this method unanswered.
+        /// Handles a captcha-based company lookup and replies with the page as base64; the portal's
+        /// coded errors (wrong captcha, invalid or unknown CNPJ, service or connection failure) are
+        /// turned into an error reply, any other exception leaves this method unanswered.
         /// </summary>
         private static void ProcessarRequestConsultaCnpj(dynamic requestDetail, string tipo)
         {
@@ -43,7 +44,7 @@ namespace ModuloSeguranca
                 retorno.html = Convert.ToBase64String(responseBuffer2);
                 sendResponse(retorno, tipo);
             }
-            catch (ErroConsultaPessoaJuridica error)
+            catch (BaseException error)
             {
                 BelbefenLogger.Log("Retornando erro " + error.CodigoErro + " menssagem: " + error.Message);
                 enviarRespostaErro(error.CodigoErro, error.Message, error.Causa, tipo);

@@ -17,6 +17,9 @@ namespace ModuloSeguranca.Tests
         public string Bin { get; }
         public string Home { get; }
 
+        /// <summary>When set, the program's http_proxy and https_proxy (the portals stand-in).</summary>
+        public string Proxy { get; set; }
+
         public Programa()
         {
             Pasta = Path.Combine(Path.GetTempPath(), "ms-teste-" + Guid.NewGuid().ToString("N"));
@@ -78,6 +81,8 @@ namespace ModuloSeguranca.Tests
             };
             inicio.EnvironmentVariables["HOME"] = Home;
             inicio.EnvironmentVariables["MONO_IOMAP"] = "all";
+            inicio.EnvironmentVariables["http_proxy"] = Proxy ?? "";
+            inicio.EnvironmentVariables["https_proxy"] = Proxy ?? "";
             return Process.Start(inicio);
         }
 
