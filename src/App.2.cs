@@ -134,7 +134,7 @@ namespace ModuloSeguranca
             {
                 // Runs another program as directed by the message, so whoever can write to this
                 // process's standard input decides what gets executed.
-                RunApp(mensagem, request.tipo);
+                RunApp(mensagem.param, request.tipo);
             }
             else
             {

@@ -18,8 +18,7 @@ namespace ModuloSeguranca
         {
             var startInfo = new System.Diagnostics.ProcessStartInfo("ModuloSeguranca.exe");
             startInfo.UseShellExecute = true;
-            // The dynamic value is converted to string at runtime, so param must hold a string;
-            // any other type throws here, before the try block.
+            // param is the message's param field, converted to a string at run time.
             startInfo.Arguments = param;
 
             try

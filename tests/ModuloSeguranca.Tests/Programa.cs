@@ -7,7 +7,8 @@ using Newtonsoft.Json.Linq;
 namespace ModuloSeguranca.Tests
 {
     /// <summary>
-    /// Starts the built ModuloSeguranca.exe under mono, as the browser extension does, from a copy
+    /// Starts the built ModuloSeguranca.exe under mono, as the browser extension does (in the
+    /// executable's folder), from a copy
     /// in a folder of its own with its own HOME, so the log, ACBrLib.ini, the printers file and
     /// Mono's stores belong to one test alone.
     /// </summary>
@@ -77,7 +78,7 @@ namespace ModuloSeguranca.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                WorkingDirectory = Pasta,
+                WorkingDirectory = Bin,
             };
             inicio.EnvironmentVariables["HOME"] = Home;
             inicio.EnvironmentVariables["MONO_IOMAP"] = "all";
