@@ -283,7 +283,7 @@ namespace ModuloSeguranca
             int posicao = 1;
             int tamanhoOid = LerTamanhoDer(der, ref posicao);
             StringBuilder oid = new StringBuilder((der[posicao] / 40) + "." + (der[posicao] % 40));
-            long componente = 0;
+            int componente = 0;
             for (int i = posicao + 1; i < posicao + tamanhoOid; i++)
             {
                 componente = (componente << 7) | (der[i] & 0x7F);

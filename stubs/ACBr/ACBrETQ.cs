@@ -37,7 +37,11 @@ namespace ModuloSeguranca.Impressoras
             }
             try
             {
-                saida = new FileStream(porta, FileMode.Append, FileAccess.Write);
+                saida = new FileStream(porta, FileMode.OpenOrCreate, FileAccess.Write);
+                if (saida.CanSeek)
+                {
+                    saida.Seek(0, SeekOrigin.End);
+                }
                 etiqueta.Clear();
                 return 0;
             }
