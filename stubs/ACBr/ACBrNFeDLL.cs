@@ -44,7 +44,7 @@ namespace ModuloSeguranca.Impressoras.NaoFiscal
             XmlDocument documento = new XmlDocument();
             try
             {
-                documento.LoadXml(eArquivoOuXML.TrimStart().StartsWith("<") ? eArquivoOuXML : File.ReadAllText(eArquivoOuXML));
+                documento.LoadXml(eArquivoOuXML);
             }
             catch (Exception e)
             {

@@ -42,8 +42,6 @@ namespace System.Management
 
     public class PropertyData
     {
-        public string Name { get; internal set; }
-
         public object Value { get; internal set; }
     }
 
@@ -66,7 +64,7 @@ namespace System.Management
 
         internal void Definir(string nome, object valor)
         {
-            propriedades[nome] = new PropertyData { Name = nome, Value = valor };
+            propriedades[nome] = new PropertyData { Value = valor };
         }
     }
 }

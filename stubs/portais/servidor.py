@@ -39,7 +39,6 @@ BASE_CNPJ = "/pessoajuridica/cnpj/cnpjreva/"
 CNPJ_OID = bytes.fromhex("0605604C010303")
 CPF_OID = bytes.fromhex("0605604C010301")
 NS_NFE = "http://www.portalfiscal.inf.br/nfe"
-NS_CTE = "http://www.portalfiscal.inf.br/cte"
 CANCELADA = "Situação Atual: CANCELADA (Ambiente de autorização: produção)"
 
 # What differs between the NF-e and the CT-e portal.

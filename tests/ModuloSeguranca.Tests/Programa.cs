@@ -61,15 +61,6 @@ namespace ModuloSeguranca.Tests
             return JObject.Parse(Encoding.UTF8.GetString(saida, 4, tamanho));
         }
 
-        /// <summary>Sends raw JSON and reads the XML reply as JSON (the fields of &lt;result&gt;).</summary>
-        public JObject EnviarXml(string json)
-        {
-            string resposta = Enviar(json);
-            System.Xml.XmlDocument xml = new System.Xml.XmlDocument();
-            xml.LoadXml(resposta);
-            return (JObject)JObject.Parse(Newtonsoft.Json.JsonConvert.SerializeXmlNode(xml))["result"];
-        }
-
         public Process Iniciar(string nome, string argumentos)
         {
             ProcessStartInfo inicio = new ProcessStartInfo(nome, argumentos)
