@@ -71,7 +71,7 @@ namespace ModuloSeguranca
                 retorno.html = Convert.ToBase64String(responseBuffer);
                 sendResponse(retorno, tipo);
             }
-            catch (ErroConsultaPessoaJuridica error)
+            catch (BaseException error)
             {
                 BelbefenLogger.Log("Retornando erro " + error.CodigoErro + " menssagem: " + error.Message);
                 enviarRespostaErro(error.CodigoErro, error.Message, error.Causa, tipo);

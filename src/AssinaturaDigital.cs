@@ -157,8 +157,10 @@ namespace ModuloSeguranca
 
                 reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
                 reference.AddTransform(new XmlDsigC14NTransform());
+                reference.DigestMethod = SignedXml.XmlDsigSHA1Url;
 
                 signedXml.AddReference(reference);
+                signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
                 KeyInfo keyInfo = new KeyInfo();
                 keyInfo.AddClause(new KeyInfoX509Data((X509Certificate)X509Cert));

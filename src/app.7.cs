@@ -31,7 +31,7 @@ namespace ModuloSeguranca
             BelbefenLogger.Log("Realizar consulta, chave de acesso= " + chaveAcesso + ", responseCaptcha= " + hCaptchaResponse + ", cnpjCertificado= " + cnpjCertificado);
             try
             {
-                // Only ErroConsultaNfe is caught here, so other exceptions, including the
+                // Only coded errors (BaseException) are caught here, so other exceptions, including the
                 // unhandled-model one, leave this method without a reply.
                 dynamic resposta = criarRespostaSucesso();
                 if (isCte)
@@ -82,7 +82,7 @@ namespace ModuloSeguranca
                 }
                 sendResponse(resposta, tipo);
             }
-            catch (NFe.Exceptions.ErroConsultaNfe exception)
+            catch (Exceptions.BaseException exception)
             {
                 BelbefenLogger.Log("Retornando erro " + exception.CodigoErro + " menssagem: " + exception.Message);
                 enviarRespostaErro(exception.CodigoErro, exception.Message, exception.Causa, tipo);

@@ -55,7 +55,7 @@ PORTAIS = {
 
 trava = threading.Lock()
 sessoes = {}        # session cookie -> {"captcha": text or None, "chave": access key or None}
-desafios = set()    # captcha answers issued by a portal's captcha image and not yet used
+desafios = set()    # captcha answers issued by a portal's captcha image and not yet spent on a found document
 downloads = {}      # download token -> access key
 
 
@@ -308,7 +308,7 @@ class Atendente(http.server.BaseHTTPRequestHandler):
             secrets.token_hex(8), secrets.token_hex(8))
         if pagina == "captcha.aspx":
             # The captcha that a person solves in the browser; its text is the answer the
-            # consultation form takes once.
+            # consultation form takes until a lookup finds its document.
             texto = texto_captcha()
             with trava:
                 desafios.add(texto)
@@ -323,7 +323,6 @@ class Atendente(http.server.BaseHTTPRequestHandler):
             resposta = self.campo(portal["token"])
             with trava:
                 valido = resposta in desafios
-                desafios.discard(resposta)
             chave = self.campo("ctl00$ContentPlaceHolder1$txtChaveAcessoResumo")
             encontrado = self.server.dados.documento(chave)
             if not valido:
@@ -332,6 +331,7 @@ class Atendente(http.server.BaseHTTPRequestHandler):
                 self.erro_portal(portal, "Chave de Acesso inexistente ou não localizada.")
             else:
                 with trava:
+                    desafios.discard(resposta)
                     sessao["chave"] = chave
                 xml, cancelada = encontrado
                 situacao = CANCELADA if cancelada else "Situação Atual: AUTORIZADA (Ambiente de autorização: produção)"

@@ -80,6 +80,8 @@ namespace ModuloSeguranca.Tests
                 verificador.LoadXml((XmlElement)assinaturas[0]);
                 Assert.True(verificador.CheckSignature(CertificadoTeste.Certificado, true));
                 Assert.Equal("#NFe35200111222333000181550010000000011000000010", ((Reference)verificador.SignedInfo.References[0]).Uri);
+                Assert.Equal("http://www.w3.org/2000/09/xmldsig#rsa-sha1", verificador.SignatureMethod);
+                Assert.Equal("http://www.w3.org/2000/09/xmldsig#sha1", ((Reference)verificador.SignedInfo.References[0]).DigestMethod);
 
                 RSACryptoServiceProvider publica = (RSACryptoServiceProvider)CertificadoTeste.Certificado.PublicKey.Key;
                 JObject chaves = (JObject)resposta["chavesEpecAssinadas"];

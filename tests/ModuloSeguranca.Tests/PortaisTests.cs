@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -85,6 +87,13 @@ namespace ModuloSeguranca.Tests
                 Assert.Equal("E_captcha_invalido", (string)ConsultarCnpj(programa, "11222333000181", false)["codigo"]);
                 Assert.Equal("E_cnpj_invalido", (string)ConsultarCnpj(programa, "11222333000182")["codigo"]);
                 Assert.Equal("E_cnpj_nao_encontrado", (string)ConsultarCnpj(programa, "44555666000181")["codigo"]);
+
+                TcpListener fechada = new TcpListener(IPAddress.Loopback, 0);
+                fechada.Start();
+                programa.Proxy = "http://127.0.0.1:" + ((IPEndPoint)fechada.LocalEndpoint).Port;
+                fechada.Stop();
+                JObject semServico = programa.EnviarNativo("{\"method\":\"CONSULTAR_CNPJ_RECEITAWS\",\"cnpj\":\"99888777000100\"}");
+                Assert.Equal("conexao_portal_cnpj", (string)semServico["codigo"]);
             }
         }
 
@@ -141,6 +150,9 @@ namespace ModuloSeguranca.Tests
                 Assert.Equal("E_msg_naotratada", (string)desconhecida["codigo"]);
                 Assert.Contains("inexistente", (string)desconhecida["detalhes"]);
                 Assert.Equal("E_certificado_invalido", (string)ConsultarDocumento(programa, NfeDeOutro, CertificadoTeste.Cnpj)["codigo"]);
+                JObject cteDesconhecido = ConsultarDocumento(programa, "35260199888777000100570010000009991000000999", CertificadoTeste.Cnpj);
+                Assert.Equal("E_msg_naotratada", (string)cteDesconhecido["codigo"]);
+                Assert.Contains("Chave de Acesso inexistente", (string)cteDesconhecido["detalhes"]);
             }
         }
 
