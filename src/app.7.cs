@@ -31,7 +31,7 @@ namespace ModuloSeguranca
             BelbefenLogger.Log("Realizar consulta, chave de acesso= " + chaveAcesso + ", responseCaptcha= " + hCaptchaResponse + ", cnpjCertificado= " + cnpjCertificado);
             try
             {
-                // Only coded errors (BaseException) are caught here, so other exceptions, including the
+                // Only BaseException is caught here, so other exceptions, including the
                 // unhandled-model one, leave this method without a reply.
                 dynamic resposta = criarRespostaSucesso();
                 if (isCte)
