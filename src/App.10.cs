@@ -15,11 +15,11 @@ namespace ModuloSeguranca
             if (strImage != null)
             {
                 byte[] bytes = Convert.FromBase64String(strImage);
-                System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes, 0, bytes.Length);
+                using System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes, 0, bytes.Length);
                 // Convert byte[] to Image
                 ms.Write(bytes, 0, bytes.Length);
                 // Invalid image data fails here, before the folder or file is touched.
-                System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
+                using System.Drawing.Image image = System.Drawing.Image.FromStream(ms, true);
 
                 string path = new System.IO.FileInfo(AppDomain.CurrentDomain.BaseDirectory + "/Logotipos/").FullName.ToString();
 

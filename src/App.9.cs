@@ -136,7 +136,7 @@ namespace ModuloSeguranca
             try
             {
                 RegistryKey localMachineKey = Registry.LocalMachine;
-                RegistryKey subKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
+                using RegistryKey subKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
 
                 // A missing v4 Full key is read as .NET Framework 4 not being installed. Any
                 // registry error gives the same false.
@@ -167,13 +167,13 @@ namespace ModuloSeguranca
                 // is sent.
                 if (posicaoSiglaLogotipos > 0)
                 {
-                    int posicaoInicialIDLogotipo = posicaoSiglaLogotipos + siglaLogotipos.Length + 1;
-                    int posicaoFinalIDLogotipo = caminhoLogo.Length - 4;
+                    int posicaoInicialIDLogotipo = Math.Min(posicaoSiglaLogotipos + siglaLogotipos.Length + 1, caminhoLogo.Length);
+                    int posicaoFinalIDLogotipo = caminhoLogo.LastIndexOf('.') >= posicaoInicialIDLogotipo ? caminhoLogo.LastIndexOf('.') : caminhoLogo.Length;
 
-                    // The segment between "Logotipos" plus one separator character and the last
-                    // four characters (a three-letter extension and its dot) is the logo id. For
-                    // example, "C:\Logotipos\123.png" has the match at 3, so it starts at
-                    // 3+9+1=13, ends at 20-4=16, and gives "123".
+                    // The segment between "Logotipos" plus one separator character and the
+                    // extension's dot (or the end, without one) is the logo id. For example,
+                    // "C:\Logotipos\123.png" has the match at 3, so it starts at 3+9+1=13, ends at
+                    // the dot at 16, and gives "123"; the folder itself gives an empty id.
                     string idLogo = caminhoLogo.Substring(posicaoInicialIDLogotipo, posicaoFinalIDLogotipo - posicaoInicialIDLogotipo);
                     resposta.logotipo = idLogo;
                 }

@@ -71,12 +71,13 @@ namespace ModuloSeguranca
                     librariesMissing.Add("System.Xml");
                     librariesMissing.Add("System");
 
-                    // Matching is a substring test on the message, so "System" in the list matches
-                    // almost any message naming a System assembly; the first hit wins and the
-                    // reply becomes the restart prompt.
+                    // A library matches only as an assembly name in a load error ("Could not load
+                    // file or assembly 'System.Web, Version=..."), so a message that merely names a
+                    // System type keeps its own text; the first hit wins and the reply becomes the
+                    // restart prompt.
                     foreach (string library in librariesMissing)
                     {
-                        if (e.Message.Contains(library))
+                        if (e.Message.Contains("'" + library + ","))
                         {
                             string mensagemErroInstalacaoPontoNet = "Reinicie o computador para concluir a instalação do .NET Framework";
                             resultado = buildResponse("ERRO_INSTALACAO_PONTONET", mensagemErroInstalacaoPontoNet, "1.90.04");
@@ -113,9 +114,9 @@ namespace ModuloSeguranca
 
         static string buildResponse(string mensagem, string detalhes, string versao)
         {
-            // Values are concatenated without JSON escaping, so a quote or backslash in the
-            // details (for example from an exception message) yields invalid JSON.
-            return "{ \"mensagem\": \"" + mensagem + "\", \"detalhes\": \"" + detalhes + "\", \"versao\": \"" + versao + "\"}";
+            // Each value is written as an escaped JSON string, so a quote or backslash in the
+            // details (for example from an exception message) keeps the reply valid JSON.
+            return "{ \"mensagem\": " + JsonConvert.ToString(mensagem) + ", \"detalhes\": " + JsonConvert.ToString(detalhes) + ", \"versao\": " + JsonConvert.ToString(versao) + "}";
         }
     }
 }

@@ -47,13 +47,14 @@ namespace ModuloSeguranca
             } else
             {
                 int msgLength = BitConverter.ToInt32(mensagemBytes, 0);
-                string milToneMsg = "";
+                byte[] milToneBytes = new byte[msgLength];
             
                 for (var i = 0; i < msgLength; i++)
                 {
-                    char cInput = (char)stdin.ReadByte();
-                    milToneMsg += cInput.ToString();
+                    milToneBytes[i] = (byte)stdin.ReadByte();
                 }
+                // The browser sends the message as UTF-8.
+                string milToneMsg = System.Text.Encoding.UTF8.GetString(milToneBytes);
 
                 BelbefenLogger.Log("Mensagem recebida " + milToneMsg);
 

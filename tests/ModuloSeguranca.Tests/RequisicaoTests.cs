@@ -31,6 +31,9 @@ namespace ModuloSeguranca.Tests
                 JObject resposta = programa.EnviarNativo("{\"method\":\"NAO_EXISTE\"}");
                 Assert.Equal("ERRO", (string)resposta["mensagem"]);
                 Assert.Equal("404", (string)resposta["codigo"]);
+
+                // The framed message is UTF-8: accented text comes back as it was sent.
+                Assert.Contains("\"AÇÃO\"", (string)programa.EnviarNativo("{\"method\":\"AÇÃO\"}")["detalhes"]);
             }
         }
 
