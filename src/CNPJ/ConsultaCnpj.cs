@@ -41,9 +41,9 @@ namespace ModuloSeguranca.CNPJ
             Document doc = null;
             try
             {
-                HttpWebResponse resHomePage = HttpGet(URL_CONSULTA);
+                using HttpWebResponse resHomePage = HttpGet(URL_CONSULTA);
 
-                var read = new StreamReader(resHomePage.GetResponseStream());
+                using var read = new StreamReader(resHomePage.GetResponseStream());
                 var IGHtml = read.ReadToEnd();
                 doc = NSoupClient.Parse(IGHtml);
 
@@ -97,7 +97,7 @@ namespace ModuloSeguranca.CNPJ
             string[] listaCookies = cookies.Split('&');
             foreach (string cookie in listaCookies)
             {
-                string[] keyValuePair = cookie.Split('=');
+                string[] keyValuePair = cookie.Split(new[] { '=' }, 2);
                 if (keyValuePair.Length > 1)
                 {
                     Cookies.Add(keyValuePair.GetValue(0).ToString(), keyValuePair.GetValue(1).ToString());
@@ -118,9 +118,9 @@ namespace ModuloSeguranca.CNPJ
         {
             try
             {
-                HttpWebResponse resHomePage = HttpGet("http://receitaws.com.br/v1/cnpj/" + cnpj);
+                using HttpWebResponse resHomePage = HttpGet("http://receitaws.com.br/v1/cnpj/" + cnpj);
 
-                var read = new StreamReader(resHomePage.GetResponseStream());
+                using var read = new StreamReader(resHomePage.GetResponseStream());
                 var IGHtml = read.ReadToEnd();
                 return IGHtml;
             }

@@ -32,10 +32,11 @@ namespace ModuloSeguranca.CTe
             // The below call is solely required to get the site's cookies for the session
             // as well as to read the inputs and viewstate which are needed to pass to the
             // POST request.
-            HttpWebResponse webResponse = HttpGet(URL_CONSULTA);
+            using HttpWebResponse webResponse = HttpGet(URL_CONSULTA);
             // The body is read with the reader's default encoding and not the response charset.
             // Only form fields are taken from this page.
-            string html = new System.IO.StreamReader(webResponse.GetResponseStream()).ReadToEnd();
+            using System.IO.StreamReader leitor = new System.IO.StreamReader(webResponse.GetResponseStream());
+            string html = leitor.ReadToEnd();
             Document doc = NSoupClient.Parse(html);
 
             // This replaces any cookies kept from an earlier query, so each call starts a new
@@ -211,8 +212,8 @@ namespace ModuloSeguranca.CTe
 				}
 
                 // A non-redirect error status raises WebException, which is wrapped below. The
-                // response is never disposed.
-                WebResponse webResponse = webRequest.GetResponse();
+                // response is disposed when this block is left, by return or by throw.
+                using WebResponse webResponse = webRequest.GetResponse();
                 string redirectUrl = webResponse.Headers.Get("Location");
 
                 if (StringUtil.IsBlank(redirectUrl))
@@ -256,8 +257,8 @@ namespace ModuloSeguranca.CTe
                 string c = ObterCookies(Cookies);
                 webRequest.Headers.Add(HttpRequestHeader.Cookie, c.Replace("&", "; "));
 
-                // Opening the request stream sends the POST with Content-Length 0.
-                webRequest.GetRequestStream().Flush();
+                // Opening and closing the request stream sends the POST with Content-Length 0.
+                webRequest.GetRequestStream().Close();
                 HttpWebResponse webResponse2 = (HttpWebResponse)webRequest.GetResponse();
                 string characterSet = webResponse2.CharacterSet;
                 string encoding = HttpGetRedirect(webResponse2, characterSet);

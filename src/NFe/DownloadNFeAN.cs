@@ -32,8 +32,9 @@ namespace ModuloSeguranca.NFe
 		{
 			// The GET supplies the hidden form fields and the session cookies that the POST to the
 			// same URL must send back.
-			HttpWebResponse response = HttpGet(URL_CONSULTA);
-			string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
+			using HttpWebResponse response = HttpGet(URL_CONSULTA);
+			using StreamReader leitor = new StreamReader(response.GetResponseStream());
+			string content = leitor.ReadToEnd();
 			Document doc = NSoupClient.Parse(content);
 			Cookies = GetCookies(response.Headers);
 
@@ -99,7 +100,7 @@ namespace ModuloSeguranca.NFe
 				}
 				catch (IOException e)
 				{
-					string statusCode = Convert.ToString(((dynamic)e).StatusCode);
+					string statusCode = Convert.ToString(resp.StatusCode);
 					BelbefenLogger.Log(statusCode + ": " + e.Message);
 					throw new ErroConexaoPortalNfe(statusCode, e.Message);
 				}
@@ -194,7 +195,7 @@ namespace ModuloSeguranca.NFe
 					s.Write(postData, 0, postData.Length);
 				}
 
-				WebResponse response = httpPost.GetResponse();
+				using WebResponse response = httpPost.GetResponse();
 				var location = response.Headers.Get("Location");
 				return Uri.EscapeUriString(location);
 			}
@@ -226,7 +227,7 @@ namespace ModuloSeguranca.NFe
 				httpPost.Headers.Add(HttpRequestHeader.Cookie, cookieHeader.Replace("&", "; "));
 				// The body is never written, so the POST goes out empty with only cookies and the
 				// certificate.
-				httpPost.GetRequestStream().Flush();
+				httpPost.GetRequestStream().Close();
 
 				HttpWebResponse resp = (HttpWebResponse)httpPost.GetResponse();
 				string encode = resp.CharacterSet;
@@ -241,7 +242,7 @@ namespace ModuloSeguranca.NFe
 				}
 				catch (IOException e)
 				{
-					string statusCode = Convert.ToString(((dynamic)e).StatusCode);
+					string statusCode = Convert.ToString(resp.StatusCode);
 					BelbefenLogger.Log(statusCode + ": " + e.Message);
 					throw new ErroConexaoPortalNfe(statusCode, e.Message);
 				}

@@ -39,6 +39,7 @@ namespace ModuloSeguranca.NFe
             _Request.ContentType = "application/soap+xml; charset=utf-8";
             _Request.Method = "POST";
             _Request.ClientCertificates.Add(_Certificate);
+            _Request.Timeout = _Timeout;
         }
 
         private XmlDocument ConvertStringToXmlDocumento(string Xml)
@@ -64,9 +65,13 @@ namespace ModuloSeguranca.NFe
             }
 
             // Waiting on the handle right after BeginGetResponse blocks the caller just like a
-            // synchronous call.
+            // synchronous call, for at most the timeout; an unanswered request is then aborted and
+            // EndGetResponse throws WebException.
             IAsyncResult AsyncResult = _Request.BeginGetResponse(null, null);
-            AsyncResult.AsyncWaitHandle.WaitOne();
+            if (!AsyncResult.AsyncWaitHandle.WaitOne(_Timeout))
+            {
+                _Request.Abort();
+            }
             using (WebResponse webResponse = _Request.EndGetResponse(AsyncResult))
             {
                 using (StreamReader httpResponseStream = new StreamReader(webResponse.GetResponseStream()))

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -198,6 +199,23 @@ namespace ModuloSeguranca.Tests
                 }
 
                 Assert.Equal("137", lote.SelectSingleNode("/lote/distribuicaoItem[@id='2']//n:retDistDFeInt/n:cStat", ns).InnerText);
+
+                // A service that takes the connection and never answers gets an error reply once
+                // the 30-second timeout has passed (Mono's own limit would be 100 seconds).
+                TcpListener muda = new TcpListener(IPAddress.Loopback, 0);
+                muda.Start();
+                try
+                {
+                    programa.Proxy = "http://127.0.0.1:" + ((IPEndPoint)muda.LocalEndpoint).Port;
+                    Stopwatch tempo = Stopwatch.StartNew();
+                    JObject semResposta = programa.EnviarNativo(PedidoDestinatario(CertificadoTeste.Certificado.SerialNumber, "<CNPJ>" + CertificadoTeste.Cnpj + "</CNPJ><distNSU><ultNSU>0</ultNSU></distNSU>"));
+                    Assert.Equal("E_erro", (string)semResposta["codigo"]);
+                    Assert.InRange(tempo.Elapsed.TotalSeconds, 30, 60);
+                }
+                finally
+                {
+                    muda.Stop();
+                }
             }
         }
 
