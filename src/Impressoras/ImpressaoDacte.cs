@@ -41,18 +41,22 @@ namespace ModuloSeguranca.Impressoras
                         throw new ErroImpressaoEtiqueta("E_erro_excluirArquivo", "Não foi possível excluir o arquivo temporario.");
                     }
                 }
-                FileStream fs = new FileStream(file, FileMode.Create);
-                BinaryWriter bw = new BinaryWriter(fs);
+                using FileStream fs = new FileStream(file, FileMode.Create);
+                using BinaryWriter bw = new BinaryWriter(fs);
                 bw.Write(content, 0, content.Length);
                 bw.Close();
                 PrintPdfUsingProgramDefautlOfMachine(impressora, file);
             }
             catch (Exception e)
             {
-                // StatusCode is resolved at run time, so the caught exception must expose that
-                // member.
-                dynamic erro = e;
-                string code = System.Convert.ToString(erro.StatusCode);
+                if (e is ErroImpressaoEtiqueta)
+                {
+                    throw;
+                }
+
+                // Only an error that carries a StatusCode hands it on; any other gets the generic
+                // print code.
+                string code = System.Convert.ToString(e.GetType().GetProperty("StatusCode")?.GetValue(e));
                 BelbefenLogger.Log(code + ": " + e.Message);
                 throw new ErroImpressaoEtiqueta(code, e.Message);
             }
@@ -87,15 +91,15 @@ namespace ModuloSeguranca.Impressoras
                 Info.UseShellExecute = true;
                 Info.WindowStyle = ProcessWindowStyle.Hidden;
 
-                Process p = new Process();
+                using Process p = new Process();
                 p.StartInfo = Info;
                 p.Start();
 
-                // Once the program is idle and 100 ms have passed, its main window is asked to
-                // close; if that fails, the process is killed.
+                // Once the program is idle it gets up to ten seconds to hand the document to the
+                // spooler and end by itself; only then is its main window asked to close, and if
+                // that fails, the process is killed.
                 p.WaitForInputIdle();
-                System.Threading.Thread.Sleep(100);
-                if (false == p.CloseMainWindow())
+                if (!p.WaitForExit(10000) && false == p.CloseMainWindow())
                     p.Kill();
             }
             catch (Exception e)

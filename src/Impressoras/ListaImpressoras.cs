@@ -12,9 +12,10 @@ namespace ModuloSeguranca.Impressoras
         public List<MyPrinter> GetAllPrinters(bool ShowProperties)
         {
             List<MyPrinter> list = new List<MyPrinter>();
-            ManagementObjectSearcher results = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+            using ManagementObjectSearcher results = new ManagementObjectSearcher("SELECT * FROM Win32_Printer");
+            using ManagementObjectCollection objetos = results.Get();
 
-            foreach (ManagementObject manObj in results.Get())
+            foreach (ManagementObject manObj in objetos)
             {
                 // Default, Name and PortName are read without null checks, so every instance must
                 // carry them.
@@ -46,6 +47,7 @@ namespace ModuloSeguranca.Impressoras
                 }
 
                 list.Add(printer);
+                manObj.Dispose();
             }
 
             return list;

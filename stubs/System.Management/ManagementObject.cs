@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace System.Management
 {
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         public PropertyDataCollection Properties { get; } = new PropertyDataCollection();
 
@@ -23,9 +23,14 @@ namespace System.Management
             impressora.SystemProperties.Definir("__PATH", "\\\\" + Environment.MachineName + "\\root\\cimv2:Win32_Printer.DeviceID=\"" + nome + "\"");
             return impressora;
         }
+
+        /// <summary>Holds no system resource here, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objetos;
 
@@ -37,6 +42,11 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objetos.GetEnumerator();
+        }
+
+        /// <summary>Holds no system resource here, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 

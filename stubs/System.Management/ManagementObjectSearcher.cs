@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         public static readonly string ArquivoImpressoras = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ModuloSeguranca", "impressoras.json");
@@ -37,6 +37,11 @@ namespace System.Management
                 }
             }
             return new ManagementObjectCollection(impressoras);
+        }
+
+        /// <summary>Holds no system resource here, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 

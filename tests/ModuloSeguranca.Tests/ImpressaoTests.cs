@@ -165,6 +165,12 @@ namespace ModuloSeguranca.Tests
                     JObject resposta = programa.EnviarNativo("{\"method\":\"IMPRIMIR_ETIQUETA\",\"etiquetaMontada\":\"" + Base64("^XA^FDOla^FS^XZ") + "\",\"nomeCompartilhamento\":\"" + compartilhamento.ToUpper() + "\"}");
                     Assert.Equal("SUCESSO", (string)resposta["mensagem"]);
                     Assert.Equal("^XA^FDOla^FS^XZ", File.ReadAllText(destino));
+
+                    // While the first label is still there the copy is refused, and the reply is
+                    // valid JSON with the copy's own error, which quotes the share's path.
+                    JObject recusada = JObject.Parse(programa.Enviar("{\"method\":\"IMPRIMIR_ETIQUETA\",\"etiquetaMontada\":\"" + Base64("^XA^XZ") + "\",\"nomeCompartilhamento\":\"" + compartilhamento + "\"}"));
+                    Assert.Equal("ERRO", (string)recusada["mensagem"]);
+                    Assert.Contains("\"" + destino + "\"", (string)recusada["detalhes"]);
                 }
                 finally
                 {
@@ -222,9 +228,10 @@ namespace ModuloSeguranca.Tests
                 Assert.False(File.Exists(Path.Combine(programa.PastaLog, "file.pdf")));
 
                 // The printer is found; the PDF goes to the log folder before the Windows shell's
-                // PrintTo verb, which Mono cannot run.
-                programa.Enviar("{\"method\":\"IMPRIMIR_DACTE\",\"dacte\":\"" + pdf + "\",\"nomeImpressora\":\"zebra\"}");
+                // PrintTo verb, which Mono cannot run, and the shell's own error is answered.
+                string resposta = programa.Enviar("{\"method\":\"IMPRIMIR_DACTE\",\"dacte\":\"" + pdf + "\",\"nomeImpressora\":\"zebra\"}");
                 Assert.Equal("%PDF-1.4 dacte", File.ReadAllText(Path.Combine(programa.PastaLog, "file.pdf")));
+                Assert.Equal("Access denied", (string)JObject.Parse(resposta)["detalhes"]);
             }
         }
 
@@ -238,6 +245,17 @@ namespace ModuloSeguranca.Tests
                 string resposta = programa.Enviar("{\"method\":\"IMPRIMIR_DACTEETIQUETA\",\"dacte\":\"" + Base64("%PDF") + "\",\"nomeImpressoraDacte\":\"Laser\",\"etiquetaMontada\":\"" + Base64("^XA^XZ") + "\",\"portaImpressora\":\"" + porta + "\"}");
                 Assert.Contains("Impressora não localizada", resposta);
                 Assert.False(File.Exists(porta));
+            }
+        }
+
+        [Fact]
+        public void EtiquetaNaPortaRespondeOErroDaPorta()
+        {
+            using (Programa programa = new Programa())
+            {
+                // Mono has no kernel32 CreateFile; the reply names that failure.
+                string resposta = programa.Enviar("{\"method\":\"IMPRIMIR_ETIQUETAPORTA\",\"etiquetaMontada\":\"" + Base64("^XA^XZ") + "\",\"portaImpressora\":\"" + Path.Combine(programa.Pasta, "porta.prn") + "\"}");
+                Assert.StartsWith("CreateFile", (string)JObject.Parse(resposta)["detalhes"]);
             }
         }
 

@@ -24,7 +24,7 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega
 
             try
             {
-                SafeFileHandle handle = CreateFile(portaImpressao, System.IO.FileAccess.Write, 0,
+                using SafeFileHandle handle = CreateFile(portaImpressao, System.IO.FileAccess.Write, 0,
                             IntPtr.Zero, System.IO.FileMode.OpenOrCreate, 0, IntPtr.Zero);
 
                 if (handle.IsInvalid)
@@ -33,7 +33,7 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega
                         "Sistema nao pode conectar na porta [" + portaImpressao + "] para fazer a impressão da etiqueta, verifique a permissão de acesso.");
                 }
 
-                System.IO.FileStream fs = new System.IO.FileStream(handle, System.IO.FileAccess.ReadWrite);
+                using System.IO.FileStream fs = new System.IO.FileStream(handle, System.IO.FileAccess.ReadWrite);
                 fs.Write(bytesEtiqueta, 0, bytesEtiqueta.Length);
                 fs.Close();
 
@@ -45,8 +45,9 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega
                     throw e;
                 }
 
-                dynamic erro = e;
-                string statusCode = Convert.ToString(erro.StatusCode);
+                // Only an error that carries a StatusCode hands it on; any other gets the generic
+                // print code.
+                string statusCode = Convert.ToString(e.GetType().GetProperty("StatusCode")?.GetValue(e));
 
                 BelbefenLogger.Log(statusCode + ": " + e.Message);
                 throw new ErroImpressaoEtiqueta(statusCode, e.Message);
@@ -86,8 +87,9 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega
             }
             catch (Exception e)
             {
-                dynamic erro = e;
-                string statusCode = Convert.ToString(erro.StatusCode);
+                // Only an error that carries a StatusCode hands it on; any other gets the generic
+                // print code.
+                string statusCode = Convert.ToString(e.GetType().GetProperty("StatusCode")?.GetValue(e));
 
                 BelbefenLogger.Log(statusCode + ": " + e.Message);
                 throw new ErroImpressaoEtiqueta(statusCode, e.Message);
@@ -99,6 +101,13 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.ColetaEntrega
         {
             ListaImpressoras listaImpressoras = new ListaImpressoras();
             List<MyPrinter> impressoras = listaImpressoras.GetAllPrinters(false);
+            
+            // A share named exactly so wins over one whose name only starts with it.
+            MyPrinter exata = impressoras.Find(i => i.ShareName != null && i.ShareName.ToLower() == nomeCompartilhamento.ToLower());
+            if (exata != null)
+            {
+                return exata;
+            }
             
             foreach(MyPrinter impressora in impressoras)
             {

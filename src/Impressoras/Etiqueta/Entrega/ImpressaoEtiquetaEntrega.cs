@@ -20,7 +20,16 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
                 BelbefenLogger.Log(ex.Message);
                 // The printer is deactivated only on failure, after the error message is logged.
                 int resultado = ACBrETQ.ETQ_Desativar();
-                ACBrETQ.CheckResult(resultado);
+                // A failure to deactivate is only logged, so the print failure is still
+                // reported as false.
+                try
+                {
+                    ACBrETQ.CheckResult(resultado);
+                }
+                catch (Exception erroDesativar)
+                {
+                    BelbefenLogger.Log(erroDesativar.Message);
+                }
                 return false;
             }
         }

@@ -17,10 +17,18 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
             catch (Exception e)
             {
                 BelbefenLogger.Log(e.Message);
-                // Printer is deactivated after failure; if CheckResult throws here, that exception
-                // escapes and no false is returned.
+                // Printer is deactivated after failure.
                 int ret = ACBrETQ.ETQ_Desativar();
-                ACBrETQ.CheckResult(ret);
+                // A failure to deactivate is only logged, so the print failure is still
+                // reported as false.
+                try
+                {
+                    ACBrETQ.CheckResult(ret);
+                }
+                catch (Exception erroDesativar)
+                {
+                    BelbefenLogger.Log(erroDesativar.Message);
+                }
                 return false;
             }
         }
