@@ -35,8 +35,7 @@ namespace ModuloSeguranca.CTe
             using HttpWebResponse webResponse = HttpGet(URL_CONSULTA);
             // The body is read with the reader's default encoding and not the response charset.
             // Only form fields are taken from this page.
-            using System.IO.StreamReader leitor = new System.IO.StreamReader(webResponse.GetResponseStream());
-            string html = leitor.ReadToEnd();
+            string html = new System.IO.StreamReader(webResponse.GetResponseStream()).ReadToEnd();
             Document doc = NSoupClient.Parse(html);
 
             // This replaces any cookies kept from an earlier query, so each call starts a new

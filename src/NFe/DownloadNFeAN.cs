@@ -33,8 +33,7 @@ namespace ModuloSeguranca.NFe
 			// The GET supplies the hidden form fields and the session cookies that the POST to the
 			// same URL must send back.
 			using HttpWebResponse response = HttpGet(URL_CONSULTA);
-			using StreamReader leitor = new StreamReader(response.GetResponseStream());
-			string content = leitor.ReadToEnd();
+			string content = new StreamReader(response.GetResponseStream()).ReadToEnd();
 			Document doc = NSoupClient.Parse(content);
 			Cookies = GetCookies(response.Headers);
 
