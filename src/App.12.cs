@@ -1,6 +1,0 @@
-namespace ModuloSeguranca
-{
-    internal partial class App
-    {
-    }
-}
