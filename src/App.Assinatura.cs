@@ -84,12 +84,12 @@ namespace ModuloSeguranca
                         Byte[] byte64DecodeArray = Convert.FromBase64String(xmlBase64);
                         string xml = encoding.GetString(byte64DecodeArray);
 
-                        string hash = assinador.Assinar(xml, uri, cert, rsaProvider);
+                        string xmlAssinado = assinador.Assinar(xml, uri, cert, rsaProvider);
 
                         // The signed result goes back as base64 of its UTF-8 bytes, the same
                         // encoding used to decode the incoming XML.
-                        Byte[] hashBase64 = encoding.GetBytes(hash);
-                        string strBase64 = Convert.ToBase64String(hashBase64);
+                        Byte[] xmlAssinadoBytes = encoding.GetBytes(xmlAssinado);
+                        string strBase64 = Convert.ToBase64String(xmlAssinadoBytes);
                         // Stays null when the request has no chavesEpecAssinar, and the success
                         // response then carries no contingency-key signatures.
                         Dictionary<string, string> chavesEpecAssinar = null;
@@ -175,8 +175,8 @@ namespace ModuloSeguranca
                         string xmlAssinado = assinador.assinarEventosEsocialSHA256(xml, signType, cert, senhaCertificado);
 
                         BelbefenLogger.Log("Xml assinado: " + xmlAssinado);
-                        Byte[] xmlAssinadoBase64 = encoding.GetBytes(xmlAssinado);
-                        string strBase64 = Convert.ToBase64String(xmlAssinadoBase64);
+                        Byte[] xmlAssinadoBytes = encoding.GetBytes(xmlAssinado);
+                        string strBase64 = Convert.ToBase64String(xmlAssinadoBytes);
                         successResponseSign(strBase64, tipo);
                     }
                     catch (BaseException e)

@@ -19,7 +19,7 @@ namespace ModuloSeguranca
         private static void ProcessarRequestConsultaCnpj(dynamic requestDetail, string tipo)
         {
             BelbefenLogger.Log("Realizar consulta por Cnpj, cnpj=" + requestDetail.cnpj + ", captcha=" + requestDetail.texto_captcha);
-            string backendCaptchaUrl = requestDetail.cnpj;
+            string cnpj = requestDetail.cnpj;
             string backendCaptchaText = requestDetail.texto_captcha;
             string backendCookies = requestDetail.cookies;
             string backendInputs = requestDetail.inputs;
@@ -27,21 +27,21 @@ namespace ModuloSeguranca
             // The inputs field arrives base64-encoded; it is decoded to bytes and read as UTF-8
             // text before being passed on. Malformed base64 throws FormatException here, outside
             // the try block.
-            var captchaImageBytes = Convert.FromBase64String(backendInputs);
+            var inputsBytes = Convert.FromBase64String(backendInputs);
             var encoding = Encoding.UTF8;
-            String captchaText = encoding.GetString(captchaImageBytes);
+            String dadosParaSubmit = encoding.GetString(inputsBytes);
             var response = "";
             try
             {
                 ConsultaCnpj consultaCnpj = new ConsultaCnpj();
-                response = consultaCnpj.ObterDadosPessoaJuridica(backendCaptchaUrl, backendCaptchaText, backendCookies, captchaText, action);
+                response = consultaCnpj.ObterDadosPessoaJuridica(cnpj, backendCaptchaText, backendCookies, dadosParaSubmit, action);
 
                 var retorno = criarRespostaSucesso();
                 // The page is turned into bytes as ISO-8859-1, unlike the web service path which
                 // uses UTF-8, so the front end must decode each reply with the matching charset.
                 // Characters outside Latin-1 do not survive this step.
-                var responseBuffer2 = System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(response);
-                retorno.html = Convert.ToBase64String(responseBuffer2);
+                var responseBuffer = System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(response);
+                retorno.html = Convert.ToBase64String(responseBuffer);
                 sendResponse(retorno, tipo);
             }
             catch (BaseException error)

@@ -57,10 +57,10 @@ namespace ModuloSeguranca
                         xmlEnvio.Append(" chave=\"" + item.chaveAcesso + "\" ");
 
                     xmlEnvio.Append(">");
-                    string xmlAssinar = item.xml;
+                    string xmlItemBase64 = item.xml;
                     // Each item's xml arrives as Base64 of UTF-8 text; malformed Base64 raises
                     // FormatException, which is reported under the generic E_erro code.
-                    byte[] data = Convert.FromBase64String(xmlAssinar);
+                    byte[] data = Convert.FromBase64String(xmlItemBase64);
                     string nfeHeaderXML = enc8.GetString(data);
                     DFeDistribuicaoNFe distribuicao = new DFeDistribuicaoNFe();
                     // Every item is queried with the same recipient, namespace and URL taken from
@@ -75,8 +75,8 @@ namespace ModuloSeguranca
                 xmlEnvio.Append("</lote>");
                 // The finished batch is returned the same way items arrive: UTF-8 bytes encoded as
                 // Base64.
-                byte[] arrayAssinado = enc8.GetBytes(xmlEnvio.ToString());
-                string xmlResult = Convert.ToBase64String(arrayAssinado);
+                byte[] bytesLote = enc8.GetBytes(xmlEnvio.ToString());
+                string xmlResult = Convert.ToBase64String(bytesLote);
 
                 var respostaSucesso = criarRespostaSucesso();
                 respostaSucesso.xmlResponse = xmlResult;

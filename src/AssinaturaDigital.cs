@@ -57,12 +57,12 @@ namespace ModuloSeguranca
             }
             else
             {
-                SecureString strings = null;
+                SecureString senha = null;
                 if (senhaCert != null)
                 {
-                    strings = new SecureString();
+                    senha = new SecureString();
                     foreach (char chr in senhaCert.ToCharArray())
-                        strings.AppendChar(chr);
+                        senha.AppendChar(chr);
                 }
                  
                 CspParameters parameters = new CspParameters();
@@ -71,7 +71,7 @@ namespace ModuloSeguranca
                 parameters.KeyNumber = (rsa.CspKeyContainerInfo.KeyNumber == KeyNumber.Exchange) ? 1 : 2;
                 parameters.KeyContainerName = rsa.CspKeyContainerInfo.KeyContainerName;
                 parameters.Flags = CspProviderFlags.UseExistingKey;
-                parameters.KeyPassword = strings;
+                parameters.KeyPassword = senha;
                 try
                 {
                     rsa = new RSACryptoServiceProvider(parameters);
@@ -193,11 +193,11 @@ namespace ModuloSeguranca
             {
                 XmlElement elem = (XmlElement)nodeList.Item(i);
                 String xml = elem.OuterXml;
-                XmlDocument doc2 = new XmlDocument();
-                doc2.PreserveWhitespace = false;
-                doc2.LoadXml(xml);
+                XmlDocument docEvento = new XmlDocument();
+                docEvento.PreserveWhitespace = false;
+                docEvento.LoadXml(xml);
 
-                XmlElement nodeElement = (XmlElement)doc2.FirstChild;
+                XmlElement nodeElement = (XmlElement)docEvento.FirstChild;
 
                 String signedXml = assinarSHA256(nodeElement, RefUri, cert, senhaCert);
 

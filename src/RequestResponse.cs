@@ -47,18 +47,18 @@ namespace ModuloSeguranca
             } else
             {
                 int msgLength = BitConverter.ToInt32(mensagemBytes, 0);
-                byte[] milToneBytes = new byte[msgLength];
+                byte[] corpoBytes = new byte[msgLength];
             
                 for (var i = 0; i < msgLength; i++)
                 {
-                    milToneBytes[i] = (byte)stdin.ReadByte();
+                    corpoBytes[i] = (byte)stdin.ReadByte();
                 }
                 // The browser sends the message as UTF-8.
-                string milToneMsg = System.Text.Encoding.UTF8.GetString(milToneBytes);
+                string corpo = System.Text.Encoding.UTF8.GetString(corpoBytes);
 
-                BelbefenLogger.Log("Mensagem recebida " + milToneMsg);
+                BelbefenLogger.Log("Mensagem recebida " + corpo);
 
-                requestData.mensagem = milToneMsg;
+                requestData.mensagem = corpo;
                 requestData.tipo = RequestData.TIPO_NATIVE;
 
                 return requestData;

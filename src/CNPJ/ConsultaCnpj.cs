@@ -44,8 +44,8 @@ namespace ModuloSeguranca.CNPJ
                 using HttpWebResponse resHomePage = HttpGet(URL_CONSULTA);
 
                 using var read = new StreamReader(resHomePage.GetResponseStream());
-                var IGHtml = read.ReadToEnd();
-                doc = NSoupClient.Parse(IGHtml);
+                var html = read.ReadToEnd();
+                doc = NSoupClient.Parse(html);
 
                 BelbefenLogger.Log("Obteve página inicial");
 
@@ -121,8 +121,7 @@ namespace ModuloSeguranca.CNPJ
                 using HttpWebResponse resHomePage = HttpGet("http://receitaws.com.br/v1/cnpj/" + cnpj);
 
                 using var read = new StreamReader(resHomePage.GetResponseStream());
-                var IGHtml = read.ReadToEnd();
-                return IGHtml;
+                return read.ReadToEnd();
             }
             catch (WebException err)
             {

@@ -100,21 +100,21 @@ namespace ModuloSeguranca.CTe
 					stream.Write(data, 0, data.Length);
 				}
 
-				HttpWebResponse webResponse2 = (HttpWebResponse)webRequest.GetResponse();
-				string characterSet = webResponse2.CharacterSet;
+				HttpWebResponse webResponsePost = (HttpWebResponse)webRequest.GetResponse();
+				string characterSet = webResponsePost.CharacterSet;
 				// The response is decoded with the charset from the response. If the portal sends
 				// none, CharacterSet can be empty, and Encoding.GetEncoding then throws.
-				string encoding = HttpGetRedirect(webResponse2, characterSet);
+				string responseBody = HttpGetRedirect(webResponsePost, characterSet);
 
 				Document htmlDocument;
                 try
 				{
-					htmlDocument = NSoupClient.Parse(encoding);
+					htmlDocument = NSoupClient.Parse(responseBody);
 					BelbefenLogger.Log("Obteve página html");
 				}
 				catch (System.IO.IOException ex)
 				{
-					string code = Convert.ToString(webResponse2.StatusCode);
+					string code = Convert.ToString(webResponsePost.StatusCode);
 					BelbefenLogger.Log(code + ": " + ex.Message);
 					throw new ErroConexaoPortalCte(code, ex.Message);
 				}
@@ -258,19 +258,19 @@ namespace ModuloSeguranca.CTe
 
                 // Opening and closing the request stream sends the POST with Content-Length 0.
                 webRequest.GetRequestStream().Close();
-                HttpWebResponse webResponse2 = (HttpWebResponse)webRequest.GetResponse();
-                string characterSet = webResponse2.CharacterSet;
-                string encoding = HttpGetRedirect(webResponse2, characterSet);
+                HttpWebResponse webResponsePost = (HttpWebResponse)webRequest.GetResponse();
+                string characterSet = webResponsePost.CharacterSet;
+                string responseBody = HttpGetRedirect(webResponsePost, characterSet);
 
                 Document htmlDocument;
                 try
                 {
-                    htmlDocument = NSoupClient.Parse(encoding);
+                    htmlDocument = NSoupClient.Parse(responseBody);
                     BelbefenLogger.Log("Obteve página html");
                 }
                 catch (System.IO.IOException ex)
                 {
-                    string code = Convert.ToString(webResponse2.StatusCode);
+                    string code = Convert.ToString(webResponsePost.StatusCode);
                     BelbefenLogger.Log(code + ": " + ex.Message);
                     throw new ErroConexaoPortalCte(code, ex.Message);
                 }
@@ -294,7 +294,7 @@ namespace ModuloSeguranca.CTe
                 }
                 // The text is turned back into bytes with the same charset it was decoded with.
                 // Characters that charset cannot map are not kept as they were.
-                byte[] encodedDoc = Encoding.GetEncoding(characterSet).GetBytes(encoding);
+                byte[] encodedDoc = Encoding.GetEncoding(characterSet).GetBytes(responseBody);
                 return encodedDoc;
             }
             catch (WebException ex)

@@ -16,7 +16,7 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
             // The printer must be configured before any field is placed.
             Configurar(PortaImpressora, ModeloImpressora);
 
-            int method;
+            int retorno;
 
             int QTDCOLUNA = EtiquetaConfig.colunasEtiqueta;
             int TAMANHO = EtiquetaConfig.larguraDocumento;
@@ -98,8 +98,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
                     // quantidadeEtiqueta is how many times each row is printed, not how many
                     // labels there are in total.
                     var QuantidadeEtiqueta = (int)EtiquetaConfig.quantidadeEtiqueta;
-                    method = ACBrETQ.ETQ_Imprimir(QuantidadeEtiqueta, 0);
-                    ACBrETQ.CheckResult(method);
+                    retorno = ACBrETQ.ETQ_Imprimir(QuantidadeEtiqueta, 0);
+                    ACBrETQ.CheckResult(retorno);
                     // Starts the next row back at offset 0 for the following item.
                     Coluna = 0;
                 }
@@ -112,8 +112,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
             if (!ultimaColuna)
             {
                 var QuantidadeEtiqueta = (int)EtiquetaConfig.quantidadeEtiqueta;
-                method = ACBrETQ.ETQ_Imprimir(QuantidadeEtiqueta, 0);
-                ACBrETQ.CheckResult(method);
+                retorno = ACBrETQ.ETQ_Imprimir(QuantidadeEtiqueta, 0);
+                ACBrETQ.CheckResult(retorno);
             }
 
         }

@@ -9,33 +9,32 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
         /// </summary>
         private void ImprimirCampoLinha(string ModeloImpressora, int ColunasGap, dynamic Campo)
         {
-            int coluna = (int)Campo.posLinha;
-            int valori = ColunasGap + (int)Campo.posColuna;
+            int linha = (int)Campo.posLinha;
+            int coluna = ColunasGap + (int)Campo.posColuna;
 
             bool isHorizontal = (bool)Campo.isHorizontal;
-            int valori2 = 0;
+            int comprimento = 0;
             if (ModeloImpressora == "PPLA")
             {
                 // PPLA takes length in finer units, so a size of 5 becomes 50; other languages get
                 // the size as is.
-                valori2 = ((int)Campo.tamanho) * 10;
+                comprimento = ((int)Campo.tamanho) * 10;
             }
             else
             {
-                valori2 = (int)Campo.tamanho;
+                comprimento = (int)Campo.tamanho;
             }
-            int linha = valori2;
 
-            int tam = (int)Campo.tamanhoFonte;
+            int espessura = (int)Campo.tamanhoFonte;
             if (isHorizontal)
             {
-                ACBrETQ.ETQ_ImprimirLinha(coluna, valori, linha, tam);
+                ACBrETQ.ETQ_ImprimirLinha(linha, coluna, comprimento, espessura);
             }
             else
             {
                 // Vertical lines swap length and thickness, so the same pair draws down instead of
                 // across.
-                ACBrETQ.ETQ_ImprimirLinha(coluna, valori, tam, linha);
+                ACBrETQ.ETQ_ImprimirLinha(linha, coluna, espessura, comprimento);
             }
         }
         /// <summary>
@@ -48,35 +47,35 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
                 return;
             }
             string tipo = (string)Campo.tipoCodigoBarras;
-            int LarguraArea = (int)Campo.tamanhoFonte;
-            int LarguraBarrasFinas = (int)Campo.posLinha;
-            int val = ColunasGap + (int)Campo.posColuna;
-            int RazaoFimPq = 0;
+            int AlturaCodigoBarras = (int)Campo.tamanhoFonte;
+            int LinhaInicial = (int)Campo.posLinha;
+            int ColunaInicial = ColunasGap + (int)Campo.posColuna;
+            int Rotacao = 0;
             int espessura = (int)Campo.espessuraBarras;
-            // Wide bars are half the thickness by integer division, so thickness 1 would give 0;
-            // it is raised to 1.
-            int LarguraBarrasLargas = espessura / 2;
+            // Narrow bars are half the thickness by integer division, so thickness 1 would give
+            // 0; it is raised to 1.
+            int LarguraBarrasFinas = espessura / 2;
             if (espessura == 1)
             {
-                LarguraBarrasLargas = 1;
+                LarguraBarrasFinas = 1;
             }
 
-            int digitos = -1;
+            int estiloCodigoBarra = -1;
             if (tipo == "CODE_128")
             {
-                digitos = (int)LibEscI9.CodigoBarras.CODE_128;
+                estiloCodigoBarra = (int)LibEscI9.CodigoBarras.CODE_128;
             }
             else if (tipo == "EAN_13")
             {
-                digitos = (int)LibEscI9.CodigoBarras.EAN_13;
+                estiloCodigoBarra = (int)LibEscI9.CodigoBarras.EAN_13;
             }
             else if (tipo == "EAN_8")
             {
-                digitos = (int)LibEscI9.CodigoBarras.EAN_8;
+                estiloCodigoBarra = (int)LibEscI9.CodigoBarras.EAN_8;
             }
             else if (tipo == "UPC_A")
             {
-                digitos = (int)LibEscI9.CodigoBarras.UPC_A;
+                estiloCodigoBarra = (int)LibEscI9.CodigoBarras.UPC_A;
             }
             else
             {
@@ -84,14 +83,14 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
             }
             // The last argument keeps the human-readable text from printing under the bars.
             ACBrETQ.ETQ_ImprimirBarras(
-                RazaoFimPq
-                , digitos
+                Rotacao
+                , estiloCodigoBarra
                 , espessura
-                , LarguraBarrasLargas
                 , LarguraBarrasFinas
-                , val
+                , LinhaInicial
+                , ColunaInicial
                 , Value
-                , LarguraArea
+                , AlturaCodigoBarras
                 ,(int)LibEscI9.ETQSimNao.Nao //NaoMostra_Texto
             );
         }

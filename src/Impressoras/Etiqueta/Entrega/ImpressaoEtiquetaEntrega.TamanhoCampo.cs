@@ -16,19 +16,19 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Entrega
         private string ValidarTamanhoCampo(dynamic Campo, string Value, string ModeloImpressora)
         {
             var utf8 = Encoding.UTF8;
-            string test = utf8.GetString(utf8.GetBytes(Value));
+            string texto = utf8.GetString(utf8.GetBytes(Value));
             int TamanhoMaximoCampo = (int)Campo.tamanho;
             int TamanhoNecessario = 0;
             do
             {
-                TamanhoNecessario = CalcularTamanhoNecessarioCampo(Campo, test, ModeloImpressora);
+                TamanhoNecessario = CalcularTamanhoNecessarioCampo(Campo, texto, ModeloImpressora);
                 if (TamanhoNecessario > TamanhoMaximoCampo)
                 {
-                    test = test.Substring(0, test.Length - 1);
+                    texto = texto.Substring(0, texto.Length - 1);
                 }
             }
             while (TamanhoNecessario > TamanhoMaximoCampo);
-            return test;
+            return texto;
         }
         #endregion
         #region Calcular Tamanho Necessario Campo Zebra

@@ -9,51 +9,51 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
         {
             // The file sits beside the executable, and every call rewrites all keys below, so any
             // manual edits to these keys are lost.
-            string str = AppDomain.CurrentDomain.BaseDirectory + "ACBrLib.ini";
-            IniFile iniFile = new IniFile(str);
+            string arquivoIni = AppDomain.CurrentDomain.BaseDirectory + "ACBrLib.ini";
+            IniFile iniFile = new IniFile(arquivoIni);
             // Any model other than the exact, case-sensitive strings PPLA, ZPL or EPL leaves this
             // at 0, and 0 is what gets written as Modelo.
-            int num = 0;
+            int modelo = 0;
             if (ModeloImpressora == "PPLA")
             {
-                num = 1;
+                modelo = 1;
             }
             else if (ModeloImpressora == "ZPL")
             {
-                num = 3;
+                modelo = 3;
             }
             else if (ModeloImpressora == "EPL")
             {
-                num = 4;
+                modelo = 4;
             }
-            string section = "ETQ";
-            string section2 = "ETQ_Device";
-            iniFile.Write("ArqLog", "", section);
-            iniFile.Write("Temperatura", "10", section);
-            iniFile.Write("Velocidade", "-1", section);
-            iniFile.Write("Avanco", "0", section);
-            iniFile.Write("MargemEsquerda", "0", section);
-            iniFile.Write("LimparMemoria", "1", section);
-            iniFile.Write("Ativo", "0", section);
-            iniFile.Write("Unidade", "0", section);
-            iniFile.Write("BackFeed", "0", section);
-            iniFile.Write("Origem", "0", section);
-            iniFile.Write("DPI", "0", section);
-            iniFile.Write("Porta", PortaImpressora, section);
+            string abaEtq = "ETQ";
+            string abaEtqDevice = "ETQ_Device";
+            iniFile.Write("ArqLog", "", abaEtq);
+            iniFile.Write("Temperatura", "10", abaEtq);
+            iniFile.Write("Velocidade", "-1", abaEtq);
+            iniFile.Write("Avanco", "0", abaEtq);
+            iniFile.Write("MargemEsquerda", "0", abaEtq);
+            iniFile.Write("LimparMemoria", "1", abaEtq);
+            iniFile.Write("Ativo", "0", abaEtq);
+            iniFile.Write("Unidade", "0", abaEtq);
+            iniFile.Write("BackFeed", "0", abaEtq);
+            iniFile.Write("Origem", "0", abaEtq);
+            iniFile.Write("DPI", "0", abaEtq);
+            iniFile.Write("Porta", PortaImpressora, abaEtq);
             // The numeric code is stored, not the model name.
-            iniFile.Write("Modelo", num.ToString(), section);
-            iniFile.Write("Baud", "9600", section2);
-            iniFile.Write("Data", "8", section2);
-            iniFile.Write("Timeout", "3", section2);
-            iniFile.Write("Parity", "0", section2);
-            iniFile.Write("Stop", "0", section2);
-            iniFile.Write("MaxBandwidth", "0", section2);
-            iniFile.Write("SendBytesCount", "0", section2);
-            iniFile.Write("SendBytesInterval", "0", section2);
-            iniFile.Write("HandShake", "0", section2);
-            iniFile.Write("SoftFlow", "0", section2);
-            iniFile.Write("HardFlow", "0", section2);
-            ACBrETQ.CheckResult(ACBrETQ.ETQ_Inicializar(str, ""));
+            iniFile.Write("Modelo", modelo.ToString(), abaEtq);
+            iniFile.Write("Baud", "9600", abaEtqDevice);
+            iniFile.Write("Data", "8", abaEtqDevice);
+            iniFile.Write("Timeout", "3", abaEtqDevice);
+            iniFile.Write("Parity", "0", abaEtqDevice);
+            iniFile.Write("Stop", "0", abaEtqDevice);
+            iniFile.Write("MaxBandwidth", "0", abaEtqDevice);
+            iniFile.Write("SendBytesCount", "0", abaEtqDevice);
+            iniFile.Write("SendBytesInterval", "0", abaEtqDevice);
+            iniFile.Write("HandShake", "0", abaEtqDevice);
+            iniFile.Write("SoftFlow", "0", abaEtqDevice);
+            iniFile.Write("HardFlow", "0", abaEtqDevice);
+            ACBrETQ.CheckResult(ACBrETQ.ETQ_Inicializar(arquivoIni, ""));
             ACBrETQ.CheckResult(ACBrETQ.ETQ_Ativar());
         }
 
@@ -79,8 +79,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
                     // Without quantidadeLinhas the value prints as a single text line.
                     if (Campo.quantidadeLinhas != null)
                     {
-                        int numberCaracteresPorLinha = (int)Campo.quantidadeLinhas;
-                        ImprimirCampoTextoMultiplasLinhas(ModeloImpressora, ColunasGap, Campo, Value, numberCaracteresPorLinha);
+                        int quantidadeLinhas = (int)Campo.quantidadeLinhas;
+                        ImprimirCampoTextoMultiplasLinhas(ModeloImpressora, ColunasGap, Campo, Value, quantidadeLinhas);
                     }
                     else
                     {

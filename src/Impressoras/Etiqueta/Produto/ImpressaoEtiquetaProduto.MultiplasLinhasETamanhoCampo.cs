@@ -16,14 +16,14 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
         private void ImprimirCampoTextoMultiplasLinhas(string ModeloImpressora, int ColunasGap, dynamic Campo, string Value, int QuantidadeLinhas)
         {
             if (Value == null) Value = "";
-            String valorCampo = (string)Campo.nomeConfigurado;
-            if (valorCampo != null && valorCampo.Length > 0)
+            String prefixo = (string)Campo.nomeConfigurado;
+            if (prefixo != null && prefixo.Length > 0)
             {
-                Value = valorCampo + " " + Value;
+                Value = prefixo + " " + Value;
             }
 
             int tamanhoFonte = (int)Campo.tamanhoFonte;
-            int linhaInicio = ColunasGap + (int)Campo.posColuna;
+            int colunaInicio = ColunasGap + (int)Campo.posColuna;
             int orientacao = 0;
             // The first line printed gets the largest row value, and each later line subtracts
             // tamanhoFonte. With posLinha 100, three lines and font size 10, the lines land at
@@ -31,8 +31,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
             int posLinha = (int)Campo.posLinha + ((QuantidadeLinhas - 1) * tamanhoFonte); // Baseado na quantidade de linhas utilizada no texto
 
 
-            Encoding _utF8Charset = System.Text.Encoding.UTF8;
-            string text = _utF8Charset.GetString(_utF8Charset.GetBytes(Value));
+            Encoding utf8 = System.Text.Encoding.UTF8;
+            string text = utf8.GetString(utf8.GetBytes(Value));
 
             int tamanho = (int)Campo.tamanho;
             int tamanhoNecessario = 0;
@@ -62,7 +62,7 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
                     if (tamanhoNecessario >= tamanho)
                     {
                         textoTotal = ValidarTamanhoCampo(Campo, textoTotal, ModeloImpressora);
-                        imprimirTexto(ModeloImpressora, orientacao, tamanhoFonte, posLinha, linhaInicio, textoTotal);
+                        imprimirTexto(ModeloImpressora, orientacao, tamanhoFonte, posLinha, colunaInicio, textoTotal);
                         countLinha++;
                         posLinha -= tamanhoFonte;
                         textoTotal = splited[j];
@@ -76,7 +76,7 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
                 if (countLinha <= QuantidadeLinhas)
                 {
                     textoTotal = ValidarTamanhoCampo(Campo, textoTotal, ModeloImpressora);
-                    imprimirTexto(ModeloImpressora, orientacao, tamanhoFonte, posLinha, linhaInicio, textoTotal);
+                    imprimirTexto(ModeloImpressora, orientacao, tamanhoFonte, posLinha, colunaInicio, textoTotal);
                     countLinha++;
                     posLinha -= tamanhoFonte;
                 }
@@ -123,8 +123,8 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
 
         private string ValidarTamanhoCampo(dynamic Campo, string Value, string ModeloImpressora)
         {
-            Encoding _utF8Charset = System.Text.Encoding.UTF8;
-            string retorno = _utF8Charset.GetString(_utF8Charset.GetBytes(Value));
+            Encoding utf8 = System.Text.Encoding.UTF8;
+            string retorno = utf8.GetString(utf8.GetBytes(Value));
 
             int tamanho = (int)Campo.tamanho;
             int tamanhoNecessario = 0;
