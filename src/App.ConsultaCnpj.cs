@@ -59,7 +59,6 @@ namespace ModuloSeguranca
         {
             BelbefenLogger.Log("Realizar consulta por Cnpj Receita WS, cnpj=" + requestDetail.cnpj);
             string cnpj = requestDetail.cnpj;
-            var encoding = Encoding.UTF8;
             var response = "";
             try
             {

@@ -34,7 +34,7 @@ namespace ModuloSeguranca
         {
             dynamic Response = new System.Dynamic.ExpandoObject();
             Response.mensagem = "SUCESSO";
-            Response.versao = "1.90.04";
+            Response.versao = Constantes.VERSAO_APP;
             return Response;
         }
 
@@ -57,7 +57,7 @@ namespace ModuloSeguranca
             Response.detalhes = mensagem;
             // Left null when there is no cause, and still serialized as a field.
             Response.causa = causa;
-            Response.versao = "1.90.04";
+            Response.versao = Constantes.VERSAO_APP;
             return Response;
         }
 

@@ -42,7 +42,7 @@ namespace ModuloSeguranca
             {
                 BelbefenLogger.Log("Instalação .NET Framework não está completa");
                 var mensagemErro = "Instalação .NET Framework não está completa";
-                string error = buildResponse("ERRO_INSTALACAO_PONTONET", mensagemErro, "1.90.04");
+                string error = buildResponse("ERRO_INSTALACAO_PONTONET", mensagemErro, Constantes.VERSAO_APP);
                 RequestResponse.OpenStandardStreamOut(error, RequestData.TIPO_PADRAO);
 
             }
@@ -80,7 +80,7 @@ namespace ModuloSeguranca
                         if (e.Message.Contains("'" + library + ","))
                         {
                             string mensagemErroInstalacaoPontoNet = "Reinicie o computador para concluir a instalação do .NET Framework";
-                            resultado = buildResponse("ERRO_INSTALACAO_PONTONET", mensagemErroInstalacaoPontoNet, "1.90.04");
+                            resultado = buildResponse("ERRO_INSTALACAO_PONTONET", mensagemErroInstalacaoPontoNet, Constantes.VERSAO_APP);
                             break;
                         }
                     }
@@ -89,10 +89,10 @@ namespace ModuloSeguranca
                     // details.
                     if (resultado == null)
                     {
-                        resultado = buildResponse("ERRO", e.Message, "1.90.04");
+                        resultado = buildResponse("ERRO", e.Message, Constantes.VERSAO_APP);
                     }
 
-                    RequestResponse.OpenStandardStreamOut(resultado, "DEFAULT");
+                    RequestResponse.OpenStandardStreamOut(resultado, RequestData.TIPO_PADRAO);
                 }
             }
         }

@@ -94,7 +94,7 @@ namespace ModuloSeguranca
             
             try
             {
-                signedXml.SigningKey = (AsymmetricAlgorithm)rsa;
+                signedXml.SigningKey = rsa;
             }
             catch (Exception exception)
             {
@@ -131,12 +131,12 @@ namespace ModuloSeguranca
 
             for (int i = 0; i < nodeList.Count; i++)
             {
-                XmlNode elem = (XmlNode)nodeList.Item(i);
+                XmlNode elem = nodeList.Item(i);
                 SignedXml signedXml = new SignedXml(doc);
 
                 try
                 {
-                    signedXml.SigningKey = (AsymmetricAlgorithm)rsaKey;
+                    signedXml.SigningKey = rsaKey;
                 }
                 catch (Exception exception)
                 {
@@ -163,7 +163,7 @@ namespace ModuloSeguranca
                 signedXml.SignedInfo.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
 
                 KeyInfo keyInfo = new KeyInfo();
-                keyInfo.AddClause(new KeyInfoX509Data((X509Certificate)X509Cert));
+                keyInfo.AddClause(new KeyInfoX509Data(X509Cert));
 
                 signedXml.KeyInfo = keyInfo;
                 signedXml.ComputeSignature();
@@ -221,8 +221,7 @@ namespace ModuloSeguranca
             try
             {
                 RSACryptoServiceProvider key = x509Certificate2.PrivateKey as RSACryptoServiceProvider;
-                bool requerSenha = key.CspKeyContainerInfo.Protected;
-                return requerSenha;
+                return key.CspKeyContainerInfo.Protected;
             }
             catch (CryptographicException)
             {

@@ -294,8 +294,7 @@ namespace ModuloSeguranca.CTe
                 }
                 // The text is turned back into bytes with the same charset it was decoded with.
                 // Characters that charset cannot map are not kept as they were.
-                byte[] encodedDoc = Encoding.GetEncoding(characterSet).GetBytes(responseBody);
-                return encodedDoc;
+                return Encoding.GetEncoding(characterSet).GetBytes(responseBody);
             }
             catch (WebException ex)
             {
@@ -340,8 +339,7 @@ namespace ModuloSeguranca.CTe
                 using (var ms = new System.IO.MemoryStream())
                 {
                     contentStream.CopyTo(ms);
-                    var stringContent = Encoding.GetEncoding(encoding).GetString(ms.ToArray());
-                    return stringContent;
+                    return Encoding.GetEncoding(encoding).GetString(ms.ToArray());
                 }
             }
             catch (WebException ex)

@@ -31,9 +31,7 @@ namespace ModuloSeguranca.NFe
             string xmlEnvio = GerarXmlEnvio(xmlCorpo, nameSpace);
 
             HttpsConnectionSsl httpsDistribuicaoNfe = new HttpsConnectionSsl(cert, ulrConsulta);
-            string result = httpsDistribuicaoNfe.Send(xmlEnvio, nameSpace);
-
-            return result;
+            return httpsDistribuicaoNfe.Send(xmlEnvio, nameSpace);
         }
 
 

@@ -59,7 +59,7 @@ namespace ModuloSeguranca.NFe
 			Elements chaveAcesso = doc.GetElementsByAttributeValueContaining("id", "txtChaveAcessoResumo");
 			// First throws InvalidOperationException if the page has no field whose id contains
 			// this text.
-			Element chaveAcessoInput = ((Element)chaveAcesso.First<Element>());
+			Element chaveAcessoInput = chaveAcesso.First<Element>();
 			data.Add(chaveAcessoInput.Attr("name"), chNFe);
 			Elements btConsultar = doc.GetElementsByAttributeValueContaining("id", "btnConsultar");
 			Element btnConsultar = btConsultar.First<Element>();
@@ -161,15 +161,15 @@ namespace ModuloSeguranca.NFe
 			}
 
 			Elements downloadInput = htmlDocument.GetElementsByAttributeValueContaining("id", "btnDownload");
-			Element downloadButton = (Element)downloadInput.First<Element>();
+			Element downloadButton = downloadInput.First<Element>();
 			data.Add(downloadButton.Attr("name"), downloadButton.Val());
 
 			Elements idNFeInput = htmlDocument.GetElementsByAttributeValueContaining("id", "txtPalavraChave");
-			Element idNFeElement = (Element)idNFeInput.First<Element>();
+			Element idNFeElement = idNFeInput.First<Element>();
 			data.Add(idNFeElement.Attr("name"), idNFeElement.Val());
 
 			Elements requerInput = htmlDocument.GetElementsByAttributeValueContaining("id", "txtRequerCertificado");
-			Element requerElement = (Element)requerInput.First<Element>();
+			Element requerElement = requerInput.First<Element>();
 			data.Add(requerElement.Attr("name"), requerElement.Val());
 
 			data.Add("hiddenInputToUpdateATBuffer_CommonToolkitScripts", "1");
@@ -304,8 +304,7 @@ namespace ModuloSeguranca.NFe
 					using (var ms = new System.IO.MemoryStream())
 					{
 						responseStream.CopyTo(ms);
-						string responseBody = System.Text.Encoding.GetEncoding(encoding).GetString(ms.ToArray());
-						return responseBody;
+						return System.Text.Encoding.GetEncoding(encoding).GetString(ms.ToArray());
 					}
 				}
 			}

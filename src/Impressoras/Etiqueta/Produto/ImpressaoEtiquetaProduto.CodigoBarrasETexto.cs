@@ -22,12 +22,12 @@ namespace ModuloSeguranca.Impressoras.Etiqueta.Produto
             int Espessura = EspessuraBarras / 2;
             if (EspessuraBarras == 1) Espessura = 1;
             int estiloCodigoBarra = -1;
-            if (TipoCodigoBarras == "CODE_128") estiloCodigoBarra = 4;
-            else if (TipoCodigoBarras == "EAN_13") estiloCodigoBarra = 0;
-            else if (TipoCodigoBarras == "EAN_8") estiloCodigoBarra = 1;
-            else if (TipoCodigoBarras == "UPC_A") estiloCodigoBarra = 7;
+            if (TipoCodigoBarras == "CODE_128") estiloCodigoBarra = (int)LibEscI9.CodigoBarras.CODE_128;
+            else if (TipoCodigoBarras == "EAN_13") estiloCodigoBarra = (int)LibEscI9.CodigoBarras.EAN_13;
+            else if (TipoCodigoBarras == "EAN_8") estiloCodigoBarra = (int)LibEscI9.CodigoBarras.EAN_8;
+            else if (TipoCodigoBarras == "UPC_A") estiloCodigoBarra = (int)LibEscI9.CodigoBarras.UPC_A;
             else throw new ApplicationException("Não foi identificado o tipo do código de barra para ser usado na etiqueta.");
-            ACBrETQ.ETQ_ImprimirBarras(Rotacao, estiloCodigoBarra, EspessuraBarras, Espessura, LinhaInicial, ColunaInicial, Value, TamanhoFonte, 2);
+            ACBrETQ.ETQ_ImprimirBarras(Rotacao, estiloCodigoBarra, EspessuraBarras, Espessura, LinhaInicial, ColunaInicial, Value, TamanhoFonte, (int)LibEscI9.ETQSimNao.Nao);
         }
 
 
